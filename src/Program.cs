@@ -486,7 +486,7 @@ namespace MultiFormatConverter
 
             // The final sound plays when either a post-conversion action or a completion
             // notification is configured. The action itself is not performed here.
-            if (settings.PostConversionAction != PostConversionAction.None || settings.CompletionNotification != CompletionNotification.None)
+            if (settings.PostConversionAction != PostAction.DoNothing || settings.CompletionNotification != CompletionNotification.None)
             {
                 PlaySoundFile("all_complete.wav");
             }
