@@ -12,7 +12,7 @@ case "$(uname -m)" in aarch64|arm64) arch=arm64 ;; *) arch=x64 ;; esac
 host_env() {
     export MAGICK_NATIVE_LIBRARY="$1/libMagick.Native-Q8-$arch.dll.so"
     export LD_PRELOAD="$1/libmagick_preload.so"
-    export PATH="$root/stubs:$PATH"
+    export PATH="$root/stubs:$PATH" LD_LIBRARY_PATH="$1${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 }
 # Mono needs an X display even for --cli.
 with_display() {
@@ -20,12 +20,12 @@ with_display() {
 }
 
 if [ "$1" = "--test" ]; then
-    dotnet build "$root/tests" -v q -nologo >&2
+    dotnet build "$root/tests" -v q -nologo -clp:ErrorsOnly >&2
     host_env "$root/tests/bin/Debug/net48"
     with_display dotnet test "$root/tests" --no-build "${@:2}"
     exit
 fi
 
-dotnet build "$root/src" -v q -nologo >&2
+dotnet build "$root/src" -v q -nologo -clp:ErrorsOnly >&2
 host_env "$root/src/bin/Debug/net48"
 with_display mono "$root/src/bin/Debug/net48/MultiFormatConverter.exe" "$@"
