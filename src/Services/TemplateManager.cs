@@ -86,8 +86,8 @@ namespace MultiFormatConverter.Services
 
             // 始终强制注入完整的内置高级模板（包含无损FLAC等）
             CreateDefaultTemplates();
-            // The file is rewritten on every load, so built-ins get new Ids and timestamps each
-            // start. Any stored reference to a built-in Id does not survive a restart.
+            // The file is rewritten on every load, so built-ins get new timestamps each start;
+            // their Ids are stable (see AddBuiltInTemplate).
             SaveTemplates();
         }
 
@@ -425,11 +425,11 @@ namespace MultiFormatConverter.Services
         /// </summary>
         private void AddBuiltInTemplate(string name, string format, FileCategory category, Dictionary<string, string> parameters, string rawCmd)
         {
-            // Every built-in gets a fresh random Id on each call. Built-in Ids are therefore not
-            // stable between loads.
+            // The Id is derived from the built-in's name, so it stays the same from one load to
+            // the next and stored references (per-extension rules) keep resolving.
             _templates.Add(new ConversionTemplate
             {
-                Id = Guid.NewGuid().ToString("N"),
+                Id = "builtin_" + name,
                 TemplateName = name,
                 TargetFormat = format,
                 SourceCategory = category,
