@@ -19,6 +19,7 @@ namespace MultiFormatConverter
         private Button btnOK;
         private Button btnCancel;
         private Panel panelBottom;
+        private Panel panelButtons;
 
         /// <summary>勾选的音轨（或声道）序号，从 0 开始</summary>
         public List<int> SelectedIndices { get; private set; } = new List<int>();
@@ -65,6 +66,7 @@ namespace MultiFormatConverter
             this.btnOK = new Button();
             this.btnCancel = new Button();
             this.panelBottom = new Panel();
+            this.panelButtons = new Panel();
             this.panelBottom.SuspendLayout();
             this.SuspendLayout();
 
@@ -97,13 +99,18 @@ namespace MultiFormatConverter
             this.btnCancel.Text = "取消";
             this.btnCancel.DialogResult = DialogResult.Cancel;
 
+            // panelButtons
+            this.panelButtons.Controls.Add(this.btnOK);
+            this.panelButtons.Controls.Add(this.btnCancel);
+            this.panelButtons.Dock = DockStyle.Bottom;
+            this.panelButtons.Height = 30;
+
             // panelBottom
             this.panelBottom.Controls.Add(this.txtPattern);
             this.panelBottom.Controls.Add(this.lblPattern);
-            this.panelBottom.Controls.Add(this.btnOK);
-            this.panelBottom.Controls.Add(this.btnCancel);
+            this.panelBottom.Controls.Add(this.panelButtons);
             this.panelBottom.Dock = DockStyle.Bottom;
-            this.panelBottom.Height = 90;
+            this.panelBottom.Height = 100;
             this.panelBottom.Padding = new Padding(10);
 
             // MultiTrackSelectForm

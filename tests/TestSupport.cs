@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -103,6 +104,15 @@ namespace MultiFormatConverter.Tests
             return path;
         }
 
+        /// <summary>A video with two audio tracks, the first aac, the second flac.</summary>
+        public static string TwoTrackVideo(string dir, string name)
+        {
+            string path = Path.Combine(dir, name);
+            Tool("ffmpeg", "-v error -y -f lavfi -i testsrc=s=64x48:d=1 -f lavfi -i sine=d=1 -f lavfi -i sine=f=880:d=1 "
+                + $"-map 0 -map 1 -map 2 -c:v mpeg4 -c:a:0 aac -c:a:1 flac \"{path}\"");
+            return path;
+        }
+
         /// <summary>A test-pattern image made by ffmpeg.</summary>
         public static string Picture(string dir, string name, int width = 64, int height = 48)
         {
@@ -139,29 +149,48 @@ namespace MultiFormatConverter.Tests
         public static void OnUiThread(Action work, Func<Form, bool> answer = null)
         {
             Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                UiWork.Add(() =>
+                {
+                    var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                        {
+                            if (form.Modal && (answer == null || !answer(form))) form.Close();
+                        }
+                    };
+                    timer.Start();
+                    try { work(); }
+                    catch (Exception ex) { error = ex; }
+                    finally
+                    {
+                        timer.Dispose();
+                        foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
+            if (error != null) throw new Exception("UI thread failed", error);
+        }
+
+        /// <summary>One UI thread for all tests, as the program has one.</summary>
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var queue = new BlockingCollection<Action>();
             var thread = new Thread(() =>
             {
-                var timer = new System.Windows.Forms.Timer { Interval = 200 };
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        if (form.Modal && (answer == null || !answer(form))) form.Close();
-                    }
-                };
-                timer.Start();
-                try { work(); }
-                catch (Exception ex) { error = ex; }
-                finally
-                {
-                    timer.Dispose();
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-                }
-            });
+                // As Application.Run does, so that awaits in handlers come back to this thread.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action work in queue.GetConsumingEnumerable()) work();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
-            if (error != null) throw new Exception("UI thread failed", error);
+            return queue;
         }
 
         /// <summary>Pumps the message loop until the condition holds or the timeout passes.</summary>
@@ -179,8 +208,11 @@ namespace MultiFormatConverter.Tests
         /// <summary>Calls a private member (event handler, field) of a form by name.</summary>
         public static object Call(object target, string method, params object[] args)
         {
-            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-                .Invoke(target, args);
+            for (Type type = target.GetType(); ; type = type.BaseType)
+            {
+                MethodInfo info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (info != null) return info.Invoke(target, args);
+            }
         }
 
         public static T Field<T>(object target, string name)
