@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MultiFormatConverter;
 using MultiFormatConverter.Models;
+using MultiFormatConverter.Services;
 using Xunit;
 
 // Settings, templates and the console are shared by the whole process.
@@ -136,7 +137,11 @@ namespace MultiFormatConverter.Tests
         /// <summary>Saves fresh default settings, changed by the caller, as the program's settings.json.</summary>
         public static AppSettings SaveSettings(Action<AppSettings> change = null)
         {
-            var settings = new AppSettings();
+            var settings = new AppSettings
+            {
+                FfmpegPath = ToolPathResolver.ResolveFfmpeg(null, true),
+                PandocPath = ToolPathResolver.ResolvePandoc(null, true)
+            };
             change?.Invoke(settings);
             settings.Save();
             return settings;
@@ -191,6 +196,14 @@ namespace MultiFormatConverter.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             return queue;
+        }
+
+        /// <summary>The text of a MessageBox (Mono's message box form keeps it in a field).</summary>
+        public static string MessageText(Form box)
+        {
+            return box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box))
+                .FirstOrDefault(text => text != null && text != box.Text);
         }
 
         /// <summary>Pumps the message loop until the condition holds or the timeout passes.</summary>
