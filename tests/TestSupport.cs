@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -154,6 +155,7 @@ namespace MultiFormatConverter.Tests
         public static void OnUiThread(Action work, Func<Form, bool> answer = null)
         {
             Exception error = null;
+            Messages.Clear();
             using (var done = new ManualResetEventSlim())
             {
                 UiWork.Add(() =>
@@ -161,9 +163,11 @@ namespace MultiFormatConverter.Tests
                     var timer = new System.Windows.Forms.Timer { Interval = 200 };
                     timer.Tick += (s, e) =>
                     {
-                        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                        foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                         {
-                            if (form.Modal && (answer == null || !answer(form))) form.Close();
+                            if (answer != null && answer(form)) continue;
+                            if (form.GetType().Name.Contains("MessageBox")) Messages.Add(MessageText(form));
+                            form.Close();
                         }
                     };
                     timer.Start();
@@ -179,6 +183,18 @@ namespace MultiFormatConverter.Tests
                 done.Wait();
             }
             if (error != null) throw new Exception("UI thread failed", error);
+        }
+
+        /// <summary>The texts of the message boxes closed during the last OnUiThread.</summary>
+        public static readonly List<string> Messages = new List<string>();
+
+        /// <summary>Calls a button's handler, then pumps until a message box has been closed.</summary>
+        public static string ClickAndWait(Form form, string handler)
+        {
+            int count = Messages.Count;
+            Call(form, handler, form, EventArgs.Empty);
+            PumpUntil(() => Messages.Count > count, 120);
+            return Messages.Last();
         }
 
         /// <summary>One UI thread for all tests, as the program has one.</summary>
