@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -67,6 +68,216 @@ namespace MultiFormatConverter.Tests
             });
             Assert.Equal("320000", Probe(Path.Combine(output, "a1.mp3"), "stream=bit_rate"));
             Assert.Equal("pcm_s16le", Probe(Path.Combine(output, "b1.wav"), "stream=codec_name"));
+        }
+    
+
+        private static List<FileItem> Items(MainForm form) => Field<List<FileItem>>(form, "_fileItems");
+
+        private static void Key(MainForm form, Keys keys) => Call(form, "DgvFiles_KeyDown", form, new KeyEventArgs(keys));
+
+        [Fact]
+        public void FileList_AddDropSelectCopyDeletePasteAndClear()
+        {
+            SaveSettings();
+            string dir = NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            string wav = Tone(dir, "a.wav");
+            Picture(dir, "sub/b.png");
+            string pdf = Write(dir, "c.pdf", "%PDF");
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AddFiles(form, wav, pdf, wav);
+                    Assert.Equal(new[] { "a.wav" }, Items(form).Select(f => f.FileName));
+                    var drop = new DataObject(DataFormats.FileDrop, new[] { dir });
+                    Call(form, "DgvFiles_DragDrop", form, new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                    PumpUntil(() => Items(form).Count == 2);
+                    Assert.Equal("b.png", Items(form)[1].FileName);
+
+                    Key(form, Keys.Control | Keys.A);
+                    Key(form, Keys.Control | Keys.C);
+                    Assert.Equal("已成功复制 2 个文件到剪贴板。", Field<ToolStripStatusLabel>(form, "statusLabelState").Text);
+                    Key(form, Keys.Delete);
+                    Assert.Empty(Items(form));
+                    Key(form, Keys.Control | Keys.V);
+                    PumpUntil(() => Items(form).Count == 2);
+                    Call(form, "MenuClearList_Click", form, System.EventArgs.Empty);
+                    Assert.Empty(Items(form));
+                    Assert.Equal(0, Field<DataGridView>(form, "dgvFiles").Rows.Count);
+                }
+            });
+        }
+
+        [Fact]
+        public void Batch_RulesAndGlobalTemplate_FillOutputList_ThenSkipDuplicates()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "out");
+            SaveSettings(s => { s.DefaultOutputPath = output; s.DuplicateFileAction = DuplicateAction.Skip; });
+            string[] files = { Tone(dir, "a.wav"), Picture(dir, "b.png"), Write(dir, "c.md", "# hi"), Tone(dir, "d.ogg") };
+            int outputRows = 0;
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AddFiles(form, files);
+                    // Templates other than the preselected first one, which records no rule.
+                    PickRule(form, "wav", "FLAC 无损");
+                    PickRule(form, "png", "WebP 标准");
+                    PickRule(form, "md", "DOCX 文档");
+                    Field<ListBox>(form, "lbExtensions").SelectedIndex = 0;   // the global template for .ogg
+                    string globalFormat = ((ConversionTemplate)Field<ComboBox>(form, "cboTemplate").SelectedItem).TargetFormat;
+                    Convert(form);
+                    outputRows = Field<DataGridView>(form, "dgvOutputFiles").Rows.Count;
+                    Assert.True(File.Exists(Path.Combine(output, "d." + globalFormat)));
+                    Convert(form);
+                }
+            });
+            Assert.Equal(4, outputRows);
+            Assert.Equal("flac", Probe(Path.Combine(output, "a.flac"), "format=format_name"));
+            Assert.Equal("webp", Probe(Path.Combine(output, "b.webp"), "stream=codec_name"));
+            Assert.True(File.Exists(Path.Combine(output, "c.docx")));
+            Assert.Equal(new[]
+            {
+                "批处理完成！\n\n总计: 4 项\n成功: 4 项\n失败: 0 项\n跳过: 0 项",
+                "批处理完成！\n\n总计: 4 项\n成功: 0 项\n失败: 0 项\n跳过: 4 项"
+            }, Messages);
+        }
+
+        [Fact]
+        public void LongConversion_PauseResumeThenStop_EndsCancelled()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "out");
+            SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
+            string video = Path.Combine(dir, "long.mp4");
+            Tool("ffmpeg", $"-v error -y -f lavfi -i testsrc=s=320x240:d=60 -c:v mpeg4 \"{video}\"");
+            FileItem item = null;
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AddFiles(form, video);
+                    PickRule(form, "mp4", "MKV 高质量");
+                    Call(form, "BtnStartConvert_Click", form, System.EventArgs.Empty);
+                    item = Items(form)[0];
+                    PumpUntil(() => item.Progress > 0);
+                    var pause = Field<Button>(form, "btnPause");
+                    Call(form, "BtnPause_Click", form, System.EventArgs.Empty);
+                    Assert.Equal("恢复", pause.Text);
+                    Call(form, "BtnPause_Click", form, System.EventArgs.Empty);
+                    Assert.Equal("暂停", pause.Text);
+                    Call(form, "BtnStop_Click", form, System.EventArgs.Empty);
+                    PumpUntil(() => Field<Button>(form, "btnStartConvert").Enabled);
+                }
+            }, box => { box.DialogResult = DialogResult.Yes; return true; });
+            Assert.Equal(ConversionStatus.Cancelled, item.Status);
+        }
+
+        [Fact]
+        public void TrayWhileConverting_ThenCloseProgram()
+        {
+            string dir = NewDir();
+            SaveSettings(s =>
+            {
+                s.DefaultOutputPath = Path.Combine(dir, "out");
+                s.CompletionNotification = CompletionNotification.None;
+                s.MinimizeToTrayDuringConversion = true;
+                s.PostConversionAction = PostAction.CloseProgram;
+            });
+            string wav = Tone(dir, "a.wav");
+            OnUiThread(() =>
+            {
+                var form = new MainForm();
+                form.Show();
+                AddFiles(form, wav);
+                Call(form, "BtnStartConvert_Click", form, System.EventArgs.Empty);
+                Assert.False(form.Visible);
+                Assert.True(Field<NotifyIcon>(form, "trayIcon").Visible);
+                PumpUntil(() => form.IsDisposed);
+            });
+            Assert.True(File.Exists(Path.Combine(dir, "out", "a.mp3")));
+        }
+
+        /// <summary>Puts a script first on PATH that records how the program called it.</summary>
+        internal static string Recorder(string dir, string command)
+        {
+            string log = Path.Combine(dir, command + ".log");
+            string script = Write(dir, command, $"#!/bin/sh\necho \"$@\" >> '{log}'\n");
+            Tool("chmod", $"+x \"{script}\"");
+            System.Environment.SetEnvironmentVariable("PATH", dir + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+            return log;
+        }
+
+        [Fact]
+        public void Shutdown_AsksThenCallsShutdown()
+        {
+            string dir = NewDir();
+            string log = Recorder(dir, "shutdown");
+            SaveSettings(s =>
+            {
+                s.DefaultOutputPath = Path.Combine(dir, "out");
+                s.CompletionNotification = CompletionNotification.None;
+                s.PostConversionAction = PostAction.Shutdown;
+            });
+            string wav = Tone(dir, "a.wav");
+            string question = null;
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AddFiles(form, wav);
+                    Convert(form);
+                    PumpUntil(() => File.Exists(log));
+                }
+            }, box => { question = MessageText(box); box.DialogResult = DialogResult.No; return true; });
+            Assert.Equal("转换已完成，系统将在 60 秒后关机。是否取消？", question);
+            Assert.Equal("/s /t 60", File.ReadAllText(log).Trim());
+        }
+
+        [Fact]
+        public void OutputAndFileLists_OpenFolderPropertiesAndRemove()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "out");
+            string explorer = Recorder(dir, "explorer.exe");
+            SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
+            string video = TwoTrackVideo(dir, "v.mkv");
+            var properties = new List<string>();
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    AddFiles(form, video);
+                    PickRule(form, "mkv", "默认 FLAC");
+                    Convert(form);
+                    var outputs = Field<DataGridView>(form, "dgvOutputFiles");
+                    outputs.Rows[0].Selected = true;
+                    Call(form, "MenuOutOpenFolder_Click", form, System.EventArgs.Empty);
+                    Call(form, "MenuOutProperties_Click", form, System.EventArgs.Empty);
+                    Call(form, "MenuOutRemove_Click", form, System.EventArgs.Empty);
+                    Assert.Equal(0, outputs.Rows.Count);
+
+                    Field<DataGridView>(form, "dgvFiles").Rows[0].Selected = true;
+                    Call(form, "MenuFileProperties_Click", form, System.EventArgs.Empty);
+                    Call(form, "MenuOpenOutputFolder_Click", form, System.EventArgs.Empty);
+                    PumpUntil(() => File.Exists(explorer) && File.ReadAllLines(explorer).Length == 2);
+                }
+            }, box =>
+            {
+                if (!(box is FilePropertiesForm)) return false;
+                properties.Add(box.Controls.OfType<TextBox>().Single().Text);
+                box.Close();
+                return true;
+            });
+            string flac = Path.Combine(output, "v.flac");
+            Assert.Equal(new[] { $"/select,{flac}", $"/select,{flac}" }, File.ReadAllLines(explorer));
+            Assert.Contains("文件名: v.flac", properties[0]);
+            Assert.Contains("文件名: v.mkv", properties[1]);
+            Assert.Contains("编码器: mpeg4", properties[1]);
         }
     }
 }
