@@ -44,15 +44,20 @@ namespace MultiFormatConverter.Tests
         }
 
         [Fact]
-        public void TemplateName_SelectsThatTemplate()
+        public void Template_IsLookedUpByName_ThenExtension_ThenAdHoc()
         {
             SaveSettings();
-            string dir = NewDir(), output = Path.Combine(dir, "out");
-            Tone(dir, "a.wav");
+            string dir = NewDir(), wav = Tone(dir, "a.wav");
 
-            RunMain("--cli", "-i", Path.Combine(dir, "a.wav"), "-o", output, "-t", "MP3 高质量");
+            RunMain("--cli", "-i", wav, "-o", Path.Combine(dir, "name"), "-t", "mp3 高质量");
+            string byExtension = RunMain("--cli", "-i", wav, "-o", Path.Combine(dir, "ext"), "-t", ".FLAC");
+            string adHoc = RunMain("--cli", "-i", wav, "-o", Path.Combine(dir, "adhoc"), "-t", "au");
 
-            Assert.Equal("320000", Probe(Path.Combine(output, "a.mp3"), "stream=bit_rate"));
+            Assert.Equal("320000", Probe(Path.Combine(dir, "name", "a.mp3"), "stream=bit_rate"));
+            Assert.Contains("已自动匹配目标格式 'flac' 的默认内置模板 'FLAC 无损'", byExtension);
+            Assert.Equal("flac", Probe(Path.Combine(dir, "ext", "a.flac"), "stream=codec_name"));
+            Assert.Contains("将其作为目标扩展名格式 'au' 进行自定义转换", adHoc);
+            Assert.Equal("au", Probe(Path.Combine(dir, "adhoc", "a.au"), "format=format_name"));
         }
 
         [Fact]

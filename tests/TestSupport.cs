@@ -30,6 +30,8 @@ namespace MultiFormatConverter.Tests
             string tools = Path.Combine(Application.StartupPath, "tools");
             if (!Directory.Exists(tools))
                 Tool("ln", $"-sfn \"{Path.Combine(ProgramDir, "tools")}\" \"{tools}\"");
+            // Every run starts from the built-in templates only.
+            File.Delete(TemplateManager.GetTemplatesFilePath());
         }
 
         public static string NewDir()
