@@ -63,11 +63,9 @@ namespace MultiFormatConverter.Tests
                     Field<TextBox>(form, "txtExtractOutputPath").Text = output;
                     Field<ComboBox>(form, "cboTargetFormat").SelectedItem = format;
                     setUp?.Invoke(form);
-                    Call(form, "BtnStartExtract_Click", form, EventArgs.Empty);
-                    var start = Field<Button>(form, "btnStartExtract");
-                    PumpUntil(() => start.Enabled && message != null, 120);
+                    message = ClickAndWait(form, "BtnStartExtract_Click");
                 }
-            }, box => { message = MessageText(box); return false; });
+            });
             return message;
         }
 
@@ -87,13 +85,12 @@ namespace MultiFormatConverter.Tests
             SaveSettings();
             string dir = NewDir(), output = Path.Combine(dir, "out.pdf");
             string[] images = { Picture(dir, "a.png", 40, 40), Picture(dir, "b.png", 50, 40), Picture(dir, "c.png", 60, 40) };
-            var messages = new List<string>();
             OnUiThread(() =>
             {
                 using (var form = new ExtendedFeaturesForm(AppSettings.Load()))
                 {
                     form.Show();
-                    Call(form, "BtnGeneratePdf_Click", form, EventArgs.Empty);
+                    Assert.Equal("请先添加图片文件。", ClickAndWait(form, "BtnGeneratePdf_Click"));
                     var list = Field<ListBox>(form, "lstImages");
                     list.Items.AddRange(images);
                     list.SelectedIndex = 0;
@@ -101,12 +98,10 @@ namespace MultiFormatConverter.Tests
                     list.SelectedIndex = 2;
                     Call(form, "BtnMoveUp_Click", form, EventArgs.Empty);     // b c a
                     Field<TextBox>(form, "txtOutputPdfPath").Text = output;
-                    Call(form, "BtnGeneratePdf_Click", form, EventArgs.Empty);
-                    PumpUntil(() => messages.Count == 2);
+                    Assert.Equal("多页 PDF 制作成功！", ClickAndWait(form, "BtnGeneratePdf_Click"));
                 }
-            }, box => { messages.Add(MessageText(box)); return false; });
+            });
 
-            Assert.Equal(new[] { "请先添加图片文件。", "多页 PDF 制作成功！" }, messages);
             string info = Tool("pdfinfo", $"-f 1 -l 3 \"{output}\"");
             Assert.Contains("Pages:           3", info);
             // Widths 50, 60, 40 in the order b, c, a.
