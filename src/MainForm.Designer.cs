@@ -741,6 +741,9 @@ namespace MultiFormatConverter
 
             // --- Left: ListView ---
             this.splitContainerTemplate.Dock = DockStyle.Fill;
+            // The tab page's size at the default ClientSize, so that the editor's anchors are
+            // measured from it.
+            this.splitContainerTemplate.Size = new Size(1042, 540);
             this.splitContainerTemplate.SplitterDistance = 280;
             this.splitContainerTemplate.Name = "splitContainerTemplate";
 

@@ -877,8 +877,10 @@ namespace MultiFormatConverter
                 // change what it iterates.
                 var pendingFiles = _fileItems.ToList();
                 await _engine.StartConversionAsync(pendingFiles, globalTemplate, _extensionRules, outputPath, _cts);
-                // Reached only when the batch finishes without throwing. Cancellation and engine
-                // errors skip the completion notice, tray restore and post-action.
+                // The serial path returns normally when stopped, so cancellation is raised here.
+                // Cancellation and engine errors skip the completion notice, tray restore and
+                // post-action.
+                _cts.Token.ThrowIfCancellationRequested();
                 HandlePostConversion();
             }
             catch (OperationCanceledException)
@@ -920,8 +922,15 @@ namespace MultiFormatConverter
             {
                 // Disabled at once so a second click cannot start another stop.
                 btnStop.Enabled = false;
+                string previousStatus = statusLabelState.Text;
                 statusLabelState.Text = "正在终止进程...";
-                await _engine.StopAllAsync(_cts);
+                // Answering No to the confirmation leaves the batch running, so 停止 and the
+                // status come back.
+                if (!await _engine.StopAllAsync(_cts))
+                {
+                    btnStop.Enabled = true;
+                    statusLabelState.Text = previousStatus;
+                }
             }
         }
 
@@ -1526,7 +1535,11 @@ namespace MultiFormatConverter
                     else
                     {
                         AddParamRow("比特率:", "AudioBitRate", new[] { "", "128k", "192k", "256k", "320k" }, existingParams, ref y);
-                        AddParamRow("采样率:", "SampleRate", new[] { "", "44100", "48000" }, existingParams, ref y);
+                        // wav and ape already have their 采样率 row above.
+                        if (format != "wav" && format != "ape")
+                        {
+                            AddParamRow("采样率:", "SampleRate", new[] { "", "44100", "48000" }, existingParams, ref y);
+                        }
                     }
                     if (format == "amr")
                     {

@@ -147,13 +147,13 @@ namespace MultiFormatConverter.Tests
         }
 
         [Fact]
-        public void LongConversion_PauseResumeThenStop_EndsCancelled()
+        public void LongConversion_PauseResume_StopAnsweredNoThenYes_EndsCancelled()
         {
             string dir = NewDir(), output = Path.Combine(dir, "out");
             SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
-            string video = Path.Combine(dir, "long.mp4");
-            Tool("ffmpeg", $"-v error -y -f lavfi -i testsrc=s=320x240:d=60 -c:v mpeg4 \"{video}\"");
+            string video = LongVideo(dir);
             FileItem item = null;
+            int asked = 0;
             OnUiThread(() =>
             {
                 using (var form = new MainForm())
@@ -169,11 +169,53 @@ namespace MultiFormatConverter.Tests
                     Assert.Equal("恢复", pause.Text);
                     Call(form, "BtnPause_Click", form, System.EventArgs.Empty);
                     Assert.Equal("暂停", pause.Text);
-                    Call(form, "BtnStop_Click", form, System.EventArgs.Empty);
+                    Tool("xdotool", $"windowfocus --sync {form.Handle}");   // as a click does; the question needs an active window
+                    Call(form, "BtnStop_Click", form, System.EventArgs.Empty);   // 否
+                    Assert.True(Field<Button>(form, "btnStop").Enabled);
+                    Assert.NotEqual("正在终止进程...", Field<ToolStripStatusLabel>(form, "statusLabelState").Text);
+                    Call(form, "BtnStop_Click", form, System.EventArgs.Empty);   // 是
                     PumpUntil(() => Field<Button>(form, "btnStartConvert").Enabled);
                 }
-            }, box => { box.DialogResult = DialogResult.Yes; return true; });
+            }, box => { box.DialogResult = asked++ == 0 ? DialogResult.No : DialogResult.Yes; return true; });
+            Assert.Equal(2, asked);
             Assert.Equal(ConversionStatus.Cancelled, item.Status);
+        }
+
+        private static string LongVideo(string dir)
+        {
+            string video = Path.Combine(dir, "long.mp4");
+            Tool("ffmpeg", $"-v error -y -f lavfi -i testsrc=s=320x240:d=60 -c:v mpeg4 \"{video}\"");
+            return video;
+        }
+
+        [Fact]
+        public void StoppedSerialBatch_SkipsNoticeAndPostAction()
+        {
+            string dir = NewDir();
+            SaveSettings(s =>
+            {
+                s.DefaultOutputPath = Path.Combine(dir, "out");
+                s.MaxConcurrentProcesses = 1;
+                s.CompletionNotification = CompletionNotification.Popup;
+                s.PostConversionAction = PostAction.CloseProgram;
+            });
+            string video = LongVideo(dir);
+            string status = null;
+            OnUiThread(() =>
+            {
+                var form = new MainForm();
+                form.Show();
+                AddFiles(form, video);
+                PickRule(form, "mp4", "MKV 高质量");
+                Call(form, "BtnStartConvert_Click", form, System.EventArgs.Empty);
+                PumpUntil(() => Items(form)[0].Progress > 0);
+                Call(form, "BtnStop_Click", form, System.EventArgs.Empty);
+                PumpUntil(() => Field<Button>(form, "btnStartConvert").Enabled);
+                Assert.False(form.IsDisposed);
+                status = Field<ToolStripStatusLabel>(form, "statusLabelState").Text;
+            }, box => { box.DialogResult = DialogResult.Yes; return MessageText(box) == "转换正在进行，确定要停止吗？"; });
+            Assert.Empty(Messages);
+            Assert.Equal("转换已被用户手动取消", status);
         }
 
         [Fact]

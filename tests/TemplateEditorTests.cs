@@ -78,5 +78,38 @@ namespace MultiFormatConverter.Tests
             stored.LoadTemplates();
             Assert.DoesNotContain(stored.Templates, t => t.TemplateName == name);
         }
+
+        [Fact]
+        public void WavTemplate_SampleRate_ReachesPreviewSavedTemplateAndConversion()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "out");
+            SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
+            string name = "WAV 8k " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string mp3 = Tone(dir, "a.mp3");
+            string saved = null;
+            OnUiThread(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Field<TextBox>(form, "txtTplName").Text = name;
+                    Field<ComboBox>(form, "cboTplFormat").Text = "wav";
+                    Field<Panel>(form, "panelDynamicParams").Controls.Find("param_SampleRate", false)[0].Text = "8000";
+                    Assert.Contains("-ar 8000", Field<TextBox>(form, "txtTplPreview").Text);
+                    Assert.Equal("已添加至库中。", ClickAndWait(form, "BtnTplAddNew_Click"));
+                    var stored = new TemplateManager();
+                    stored.LoadTemplates();
+                    saved = stored.Templates.First(t => t.TemplateName == name).Parameters["SampleRate"];
+                    AddFiles(form, mp3);
+                    PickRule(form, "mp3", name);
+                    Convert(form);
+                    Select(form, name);
+                    Call(form, "MenuTemplateDelete_Click", form, EventArgs.Empty);
+                }
+            }, ConfirmDeletes);
+
+            Assert.Equal("8000", saved);
+            Assert.Equal("8000", Probe(Path.Combine(output, "a.wav"), "stream=sample_rate"));
+        }
     }
 }
