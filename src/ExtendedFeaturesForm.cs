@@ -707,10 +707,16 @@ namespace MultiFormatConverter
             this.lblInputPdf, this.txtInputPdfPath, this.btnBrowseInputPdf,
             this.lblExtractOutput, this.txtExtractOutputPath, this.btnBrowseExtractOutput});
             this.lblInputPdf.Location = new System.Drawing.Point(16, 25);
+            this.lblInputPdf.Text = "源 PDF 文件:";
+            this.lblInputPdf.Size = new System.Drawing.Size(100, 20);
+            this.lblInputPdf.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.txtInputPdfPath.Location = new System.Drawing.Point(120, 23);
             this.txtInputPdfPath.Size = new System.Drawing.Size(280, 22);
             this.btnBrowseInputPdf.Location = new System.Drawing.Point(410, 20);
             this.lblExtractOutput.Location = new System.Drawing.Point(16, 65);
+            this.lblExtractOutput.Text = "输出目录:";
+            this.lblExtractOutput.Size = new System.Drawing.Size(100, 20);
+            this.lblExtractOutput.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.txtExtractOutputPath.Location = new System.Drawing.Point(120, 63);
             this.txtExtractOutputPath.Size = new System.Drawing.Size(280, 22);
             this.btnBrowseExtractOutput.Location = new System.Drawing.Point(410, 60);
@@ -733,12 +739,21 @@ namespace MultiFormatConverter
             this.chkExtractOcr, this.lblOcrEngine, this.cboOcrEngine,
             this.lblExtractOcrLang, this.txtExtractOcrLang});
             this.lblTargetFormat.Location = new System.Drawing.Point(16, 25);
+            this.lblTargetFormat.Text = "目标格式:";
+            this.lblTargetFormat.Size = new System.Drawing.Size(100, 20);
+            this.lblTargetFormat.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.cboTargetFormat.Location = new System.Drawing.Point(120, 23);
             this.chkExtractKeepLayout.Location = new System.Drawing.Point(280, 25);
             this.chkExtractOcr.Location = new System.Drawing.Point(16, 55);
             this.lblOcrEngine.Location = new System.Drawing.Point(30, 85);
+            this.lblOcrEngine.Text = "OCR 引擎:";
+            this.lblOcrEngine.Size = new System.Drawing.Size(86, 20);
+            this.lblOcrEngine.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.cboOcrEngine.Location = new System.Drawing.Point(120, 83);
             this.lblExtractOcrLang.Location = new System.Drawing.Point(280, 85);
+            this.lblExtractOcrLang.Text = "识别语言:";
+            this.lblExtractOcrLang.Size = new System.Drawing.Size(96, 20);
+            this.lblExtractOcrLang.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.txtExtractOcrLang.Location = new System.Drawing.Point(380, 83);
             this.txtExtractOcrLang.Size = new System.Drawing.Size(80, 22);
             this.grpExport = new System.Windows.Forms.GroupBox();

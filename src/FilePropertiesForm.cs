@@ -55,8 +55,8 @@ namespace MultiFormatConverter
                 sb.AppendLine();
 
                 FileCategory cat = FormatDefinitions.GetCategory(fi.Extension);
-                // Unrecognised extensions go to the probe, since they may still be media files.
-                if (cat == FileCategory.Video || cat == FileCategory.Unknown)
+                // Audio and unrecognised extensions, which may still be media files, go to the probe.
+                if (cat == FileCategory.Video || cat == FileCategory.Audio || cat == FileCategory.Unknown)
                 {
                     sb.AppendLine(GetMediaProperties(_filePath));
                 }

@@ -214,6 +214,7 @@ namespace MultiFormatConverter
                             _cts.Token.ThrowIfCancellationRequested();
                             this.Invoke(new Action(() => progressBar.Value = 80));
                             this.Invoke(new Action(() => lblStatus.Text = "正在保存..."));
+                            if (template != null) ConversionEngine.ApplyImageTemplate(result, template);
                             result.Write(output);
                         }
                     }

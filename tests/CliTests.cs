@@ -27,6 +27,7 @@ namespace MultiFormatConverter.Tests
             Assert.True(printed.Contains("所有任务已完成！(成功: 3/3)"), printed);
             Assert.Equal("mp3", Probe(Path.Combine(output, "a.mp3"), "format=format_name"));
             Assert.Equal("mjpeg", Probe(Path.Combine(output, "b.jpg"), "stream=codec_name"));
+            Assert.Equal(90u, new ImageMagick.MagickImage(Path.Combine(output, "b.jpg")).Quality);   // JPEG 标准
             Assert.Contains("<em>world</em>", File.ReadAllText(Path.Combine(output, "c.html")));
         }
 

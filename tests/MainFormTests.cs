@@ -318,6 +318,7 @@ namespace MultiFormatConverter.Tests
             string flac = Path.Combine(output, "v.flac");
             Assert.Equal(new[] { $"/select,{flac}", $"/select,{flac}" }, File.ReadAllLines(explorer));
             Assert.Contains("文件名: v.flac", properties[0]);
+            Assert.Contains("采样率: 44100", properties[0]);   // audio files are probed too
             Assert.Contains("文件名: v.mkv", properties[1]);
             Assert.Contains("编码器: mpeg4", properties[1]);
         }

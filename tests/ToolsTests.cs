@@ -101,7 +101,7 @@ namespace MultiFormatConverter.Tests
         }
 
         [Fact]
-        public void Image_MergeSideBySideAndTopToBottom_AndSplitIntoTiles()
+        public void Image_MergeSideBySideAndTopToBottom_WithTemplate_AndSplitIntoTiles()
         {
             SaveSettings();
             string dir = NewDir(), tiles = Path.Combine(dir, "tiles");
@@ -119,6 +119,11 @@ namespace MultiFormatConverter.Tests
                     Field<RadioButton>(form, "radMergeVertical").Checked = true;
                     Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "v.png");
                     ClickAndWait(form, "BtnStartMerge_Click");
+                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "plain.jpg");
+                    ClickAndWait(form, "BtnStartMerge_Click");
+                    Field<ComboBox>(form, "cboMergeTemplate").SelectedItem = "JPEG 标准";
+                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "template.jpg");
+                    ClickAndWait(form, "BtnStartMerge_Click");
                     Field<TextBox>(form, "txtSplitInput").Text = Path.Combine(dir, "h.png");
                     Field<TextBox>(form, "txtSplitOutput").Text = tiles;
                     Field<NumericUpDown>(form, "numSplitRows").Value = 2;
@@ -129,6 +134,8 @@ namespace MultiFormatConverter.Tests
             });
             Assert.Equal("80x30", Probe(Path.Combine(dir, "h.png"), "stream=width,height").Replace("\n", "x"));
             Assert.Equal("40x60", Probe(Path.Combine(dir, "v.png"), "stream=width,height").Replace("\n", "x"));
+            Assert.Equal(92u, new ImageMagick.MagickImage(Path.Combine(dir, "plain.jpg")).Quality);   // Magick's default
+            Assert.Equal(90u, new ImageMagick.MagickImage(Path.Combine(dir, "template.jpg")).Quality);
             Assert.Equal(6, Directory.GetFiles(tiles).Length);
             Assert.Equal("28x15", Probe(Path.Combine(tiles, "h_r2c3.png"), "stream=width,height").Replace("\n", "x"));
         }

@@ -868,6 +868,39 @@ namespace MultiFormatConverter.Services
         }
 
         /// <summary>
+        /// Applies a template's ImageSize and ImageQuality to an image before it is written.
+        /// </summary>
+        internal static void ApplyImageTemplate(ImageMagick.IMagickImage<byte> image, ConversionTemplate template)
+        {
+            // 应用预设参数 (调整尺寸)
+            if (template.Parameters.TryGetValue("ImageSize", out var sizeStr) && !string.IsNullOrEmpty(sizeStr))
+            {
+                var parts = sizeStr.Split('x');
+                if (parts.Length == 2 && int.TryParse(parts[0], out int w) && int.TryParse(parts[1], out int h))
+                {
+                    // With the aspect ratio kept, the image fits inside the box. For
+                    // example 1920x1080 with "800x800" becomes 800x450.
+                    var geometry = new ImageMagick.MagickGeometry((uint)w, (uint)h);
+                    // 保持纵横比
+                    geometry.IgnoreAspectRatio = false;
+                    image.Resize(geometry);
+                }
+            }
+
+            // 应用质量参数 (支持有损压缩如 WebP, JPG)
+            if (template.Parameters.TryGetValue("ImageQuality", out var qualityStr) && !string.IsNullOrEmpty(qualityStr))
+            {
+                if (int.TryParse(qualityStr, out int quality))
+                {
+                    // The quality is clamped to 1..100, so 150 becomes 100 and 0
+                    // becomes 1.
+                    int q = Math.Max(1, Math.Min(100, quality));
+                    image.Quality = (uint)q;
+                }
+            }
+        }
+
+        /// <summary>
         /// 使用 Magick.NET 强效图像转换 (支持 HEIC/HEIF, WebP, AVIF 等前沿格式)
         /// </summary>
         private async Task<bool> ConvertImageWithMagickNetAsync(FileItem file, ConversionTemplate template,
@@ -883,32 +916,7 @@ namespace MultiFormatConverter.Services
 
                     using (var image = new ImageMagick.MagickImage(file.SourcePath))
                     {
-                        // 应用预设参数 (调整尺寸)
-                        if (template.Parameters.TryGetValue("ImageSize", out var sizeStr) && !string.IsNullOrEmpty(sizeStr))
-                        {
-                            var parts = sizeStr.Split('x');
-                            if (parts.Length == 2 && int.TryParse(parts[0], out int w) && int.TryParse(parts[1], out int h))
-                            {
-                                // With the aspect ratio kept, the image fits inside the box. For
-                                // example 1920x1080 with "800x800" becomes 800x450.
-                                var geometry = new ImageMagick.MagickGeometry((uint)w, (uint)h);
-                                // 保持纵横比
-                                geometry.IgnoreAspectRatio = false;
-                                image.Resize(geometry);
-                            }
-                        }
-
-                        // 应用质量参数 (支持有损压缩如 WebP, JPG)
-                        if (template.Parameters.TryGetValue("ImageQuality", out var qualityStr) && !string.IsNullOrEmpty(qualityStr))
-                        {
-                            if (int.TryParse(qualityStr, out int quality))
-                            {
-                                // The quality is clamped to 1..100, so 150 becomes 100 and 0
-                                // becomes 1.
-                                int q = Math.Max(1, Math.Min(100, quality));
-                                image.Quality = (uint)q;
-                            }
-                        }
+                        ApplyImageTemplate(image, template);
 
                         // This is the last cancellation point. Once Write starts, it runs to the
                         // end.

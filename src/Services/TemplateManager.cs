@@ -367,7 +367,7 @@ namespace MultiFormatConverter.Services
             // 图片模板
             AddBuiltInTemplate("JPEG 标准", "jpg", FileCategory.Image, new Dictionary<string, string>
             {
-                { "ImageQuality", "2" }
+                { "ImageQuality", "90" }
             }, "-q:v 2");
 
             AddBuiltInTemplate("PNG 无损", "png", FileCategory.Image, new Dictionary<string, string>(),
