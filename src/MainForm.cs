@@ -35,6 +35,13 @@ namespace MultiFormatConverter
         public static Dictionary<string, ExtractionConfig> CustomExtractionRules = new Dictionary<string, ExtractionConfig>(StringComparer.OrdinalIgnoreCase);
 
         private string _editingTemplateId;
+        /// <summary>
+        /// The template last picked for the global entry, used when the batch starts with a
+        /// specific extension selected.
+        /// </summary>
+        private ConversionTemplate _globalTemplate;
+        /// <summary>Set when the settings change during a batch; the engine is rebuilt after it.</summary>
+        private bool _rebuildEngineAfterRun;
 
         public MainForm(string[] args = null)
         {
@@ -85,6 +92,7 @@ namespace MultiFormatConverter
 
         private void InitializeConversionEngine()
         {
+            _engine?.Dispose();
             _engine = new ConversionEngine(_settings);
 
             _engine.OnFileStatusChanged += (file, statusText) =>
@@ -655,8 +663,10 @@ namespace MultiFormatConverter
                 string path = _fileItems[row].SourcePath;
                 if (File.Exists(path))
                 {
-                    FilePropertiesForm propDialog = new FilePropertiesForm(path);
-                    propDialog.ShowDialog(this);
+                    using (FilePropertiesForm propDialog = new FilePropertiesForm(path))
+                    {
+                        propDialog.ShowDialog(this);
+                    }
                 }
                 else
                 {
@@ -690,8 +700,10 @@ namespace MultiFormatConverter
             string outPath = dgvOutputFiles.SelectedRows[0].Cells["colOutPath"].Value?.ToString();
             if (!string.IsNullOrEmpty(outPath) && File.Exists(outPath))
             {
-                FilePropertiesForm propDialog = new FilePropertiesForm(outPath);
-                propDialog.ShowDialog(this);
+                using (FilePropertiesForm propDialog = new FilePropertiesForm(outPath))
+                {
+                    propDialog.ShowDialog(this);
+                }
             }
             else
             {
@@ -732,12 +744,16 @@ namespace MultiFormatConverter
             }
 
             ConversionTemplate globalTemplate = null;
-            // Index 0 of lbExtensions is always the global entry. The global template is only
-            // taken when that entry is the one selected, and a clone is taken so later edits in
-            // the combo box do not reach the running batch.
+            // Index 0 of lbExtensions is always the global entry. The global template is the one
+            // shown when that entry is selected, else the one last picked for it; a clone is taken
+            // so later edits in the combo box do not reach the running batch.
             if (lbExtensions.SelectedIndex == 0 && cboTemplate.SelectedItem != null)
             {
                 globalTemplate = (cboTemplate.SelectedItem as ConversionTemplate)?.Clone();
+            }
+            else
+            {
+                globalTemplate = _globalTemplate?.Clone();
             }
 
             try
@@ -896,6 +912,11 @@ namespace MultiFormatConverter
                 SetUIConverting(false);
                 _cts?.Dispose();
                 _cts = null;
+                if (_rebuildEngineAfterRun)
+                {
+                    _rebuildEngineAfterRun = false;
+                    InitializeConversionEngine();
+                }
             }
         }
 
@@ -1064,6 +1085,9 @@ namespace MultiFormatConverter
                     lblMixedWarning.Text = "⚠ 存在多种已知类型的文件。未独立配置扩展名的文件将自动匹配此全局默认模板。";
                     PopulateCboFormatsAndTemplates(FileCategory.Unknown);
                 }
+                // The global choice is shown again when the entry is selected again.
+                if (_globalTemplate != null)
+                    cboTemplate.SelectedItem = cboTemplate.Items.Cast<ConversionTemplate>().FirstOrDefault(t => t.Id == _globalTemplate.Id);
             }
             else
             {
@@ -1199,11 +1223,15 @@ namespace MultiFormatConverter
             UpdateParamsPreview();
 
             string selectedExt = lbExtensions.SelectedItem as string;
-            // The rule is written after the preview is refreshed, and only when a specific
-            // extension is selected.
+            // The rule is written after the preview is refreshed, for a specific extension; a pick
+            // for the global entry is kept as the global template.
             if (!string.IsNullOrEmpty(selectedExt) && selectedExt != "全局默认 (兜底)")
             {
                 _extensionRules[selectedExt] = tpl.Id;
+            }
+            else if (selectedExt == "全局默认 (兜底)")
+            {
+                _globalTemplate = tpl;
             }
         }
 
@@ -1234,12 +1262,12 @@ namespace MultiFormatConverter
 
             if (matchedTpl != null)
             {
-                // Because the guard is set, CboTemplate_SelectedIndexChanged returns early.
-                // Changing only the target format updates the template box but does not write an
-                // _extensionRules entry.
+                // The guard keeps CboTemplate_SelectedIndexChanged from firing mid-change; it is
+                // then called once, so the matched template is recorded as a pick would be.
                 _isUpdatingUI = true;
                 cboTemplate.SelectedItem = matchedTpl;
                 _isUpdatingUI = false;
+                CboTemplate_SelectedIndexChanged(cboTemplate, EventArgs.Empty);
             }
             UpdateParamsPreview();
         }
@@ -1454,7 +1482,7 @@ namespace MultiFormatConverter
                     }
                     else if (format == "rm" || format == "rmvb")
                     {
-                        audioEncoders = new[] { "cook", "aac", "copy" };
+                        audioEncoders = new[] { "ac3", "aac", "copy" };
                     }
 
                     AddParamRow("视频编码:", "VideoEncoder", videoEncoders, existingParams, ref y);
@@ -1838,9 +1866,17 @@ namespace MultiFormatConverter
                     _settings.Save();
                     UpdateToolStatusLabel();
                     // A new engine is built from the new settings, and the progress and log
-                    // handlers are attached to that new instance.
-                    _engine.RebuildSemaphore();
-                    InitializeConversionEngine();
+                    // handlers are attached to that new instance. A running batch keeps its
+                    // engine, so 停止 and 暂停 still reach it; the new one is built when it ends.
+                    if (_engine.IsConverting)
+                    {
+                        _rebuildEngineAfterRun = true;
+                    }
+                    else
+                    {
+                        _engine.RebuildSemaphore();
+                        InitializeConversionEngine();
+                    }
                 }
             }
         }

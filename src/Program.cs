@@ -263,6 +263,8 @@ namespace MultiFormatConverter
                 // The console is always shown again at the end, even if the user already restored
                 // it by double-clicking, so the result list is visible.
                 ShowWindow(consoleHwnd, SW_SHOW);
+                // Awaited so an error from the conversion is raised here as on the plain path.
+                await conversionTask;
             }
             else
             {

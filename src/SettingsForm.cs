@@ -349,6 +349,8 @@ namespace MultiFormatConverter
 
             this.numMaxConcurrent.Location = new System.Drawing.Point(110, 53);
             this.numMaxConcurrent.Width = 60;
+            this.numMaxConcurrent.Minimum = 1;
+            this.numMaxConcurrent.Maximum = 16;
 
             this.labelThreads.Location = new System.Drawing.Point(200, 55);
             this.labelThreads.Text = "单任务CPU线程数(0=自动):";
@@ -356,6 +358,7 @@ namespace MultiFormatConverter
 
             this.numCpuThreads.Location = new System.Drawing.Point(360, 53);
             this.numCpuThreads.Width = 60;
+            this.numCpuThreads.Maximum = 32;
 
             this.groupBoxPerformance.Controls.AddRange(new Control[] { this.labelHwAccel, this.cboHwAccel, this.labelConcurrent, this.numMaxConcurrent, this.labelThreads, this.numCpuThreads });
 

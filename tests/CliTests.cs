@@ -59,6 +59,11 @@ namespace MultiFormatConverter.Tests
             Assert.Equal("flac", Probe(Path.Combine(dir, "ext", "a.flac"), "stream=codec_name"));
             Assert.Contains("将其作为目标扩展名格式 'au' 进行自定义转换", adHoc);
             Assert.Equal("au", Probe(Path.Combine(dir, "adhoc", "a.au"), "format=format_name"));
+
+            string video = Path.Combine(dir, "v.mp4");
+            Tool("ffmpeg", $"-v error -y -f lavfi -i testsrc=s=64x48:d=1 -f lavfi -i sine=d=1 -c:v mpeg4 -c:a aac \"{video}\"");
+            Assert.Contains("(成功: 1/1)", RunMain("--cli", "-i", video, "-o", Path.Combine(dir, "rm"), "-t", "RMVB 标准"));
+            Assert.Equal("rv20\nac3", Probe(Path.Combine(dir, "rm", "v.rmvb"), "stream=codec_name"));
         }
 
         [Fact]

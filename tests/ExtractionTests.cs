@@ -61,6 +61,21 @@ namespace MultiFormatConverter.Tests
         }
 
         [Fact]
+        public void TrackProbe_WithoutFfprobe_ReadsALongStreamListing()
+        {
+            string dir = NewDir(), ffmpeg = Path.Combine(dir, "ffmpeg.exe"), book = Path.Combine(dir, "book.mka");
+            string chapters = Write(dir, "chapters.txt", ";FFMETADATA1\n" + string.Concat(Enumerable.Range(0, 1500)
+                .Select(i => $"[CHAPTER]\nTIMEBASE=1/1000\nSTART={i}\nEND={i + 1}\ntitle=Chapter {i}\n")));
+            Tool("ffmpeg", $"-v error -y -f lavfi -i sine=d=2 -f lavfi -i sine=f=880:d=2 -i \"{chapters}\" -map 0 -map 1 -map_chapters 2 -c:a:0 aac -c:a:1 flac \"{book}\"");
+            Tool("ln", $"-s \"{Path.Combine(ProgramDir, "tools", "ffmpeg.exe")}\" \"{ffmpeg}\"");   // no ffprobe.exe beside it
+
+            var probe = MultiFormatConverter.Services.AudioProber.ProbeAllAudioCodecsAsync(ffmpeg, book);
+
+            Assert.True(probe.Wait(30000), "the probe hangs on ffmpeg's 150 KB stream listing");
+            Assert.Equal(new[] { "aac", "flac" }, probe.Result);
+        }
+
+        [Fact]
         public void TrackDialog_Cancel_ConvertsNothing()
         {
             string dir = NewDir(), output = Path.Combine(dir, "out");

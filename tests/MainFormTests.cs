@@ -49,25 +49,30 @@ namespace MultiFormatConverter.Tests
     
 
         [Fact]
-        public void ExtensionRule_OnBuiltInTemplate_ConvertsWithThatTemplate()
+        public void ExtensionRule_OnBuiltInTemplateOrTargetFormat_AndGlobalPick_ConvertWithThoseTemplates()
         {
             string dir = NewDir(), output = Path.Combine(dir, "out");
             SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
-            Tone(dir, "a1.wav");
-            Tone(dir, "b1.mp3");
+            string[] files = { Tone(dir, "a1.wav"), Tone(dir, "b1.mp3"), Tone(dir, "c1.ogg"), Tone(dir, "d1.m4a") };
             OnUiThread(() =>
             {
                 using (var form = new MainForm())
                 {
                     form.Show();
-                    AddFiles(form, Path.Combine(dir, "a1.wav"), Path.Combine(dir, "b1.mp3"));
+                    AddFiles(form, files);
                     PickRule(form, "wav", "MP3 高质量");
                     PickRule(form, "mp3", "WAV 无损");
+                    Field<ListBox>(form, "lbExtensions").SelectedItem = "ogg";
+                    Field<ComboBox>(form, "cboTargetFormat").SelectedItem = "flac";   // only the target format
+                    PickRule(form, "全局默认 (兜底)", "AIFF 无损");   // for .m4a, then another entry is selected
+                    Field<ListBox>(form, "lbExtensions").SelectedItem = "wav";
                     Convert(form);
                 }
             });
             Assert.Equal("320000", Probe(Path.Combine(output, "a1.mp3"), "stream=bit_rate"));
             Assert.Equal("pcm_s16le", Probe(Path.Combine(output, "b1.wav"), "stream=codec_name"));
+            Assert.Equal("flac", Probe(Path.Combine(output, "c1.flac"), "stream=codec_name"));
+            Assert.Equal("pcm_s16be", Probe(Path.Combine(output, "d1.aiff"), "stream=codec_name"));
         }
     
 
@@ -147,7 +152,7 @@ namespace MultiFormatConverter.Tests
         }
 
         [Fact]
-        public void LongConversion_PauseResume_StopAnsweredNoThenYes_EndsCancelled()
+        public void LongConversion_PauseResume_Settings_StopAnsweredNoThenYes_EndsCancelled()
         {
             string dir = NewDir(), output = Path.Combine(dir, "out");
             SaveSettings(s => { s.DefaultOutputPath = output; s.CompletionNotification = CompletionNotification.None; });
@@ -169,6 +174,7 @@ namespace MultiFormatConverter.Tests
                     Assert.Equal("恢复", pause.Text);
                     Call(form, "BtnPause_Click", form, System.EventArgs.Empty);
                     Assert.Equal("暂停", pause.Text);
+                    Call(form, "MenuSettings_Click", form, System.EventArgs.Empty);   // saved while converting
                     Tool("xdotool", $"windowfocus --sync {form.Handle}");   // as a click does; the question needs an active window
                     Call(form, "BtnStop_Click", form, System.EventArgs.Empty);   // 否
                     Assert.True(Field<Button>(form, "btnStop").Enabled);
@@ -176,7 +182,12 @@ namespace MultiFormatConverter.Tests
                     Call(form, "BtnStop_Click", form, System.EventArgs.Empty);   // 是
                     PumpUntil(() => Field<Button>(form, "btnStartConvert").Enabled);
                 }
-            }, box => { box.DialogResult = asked++ == 0 ? DialogResult.No : DialogResult.Yes; return true; });
+            }, box =>
+            {
+                if (box is SettingsForm) Call(box, "BtnSave_Click", box, System.EventArgs.Empty);
+                else box.DialogResult = asked++ == 0 ? DialogResult.No : DialogResult.Yes;
+                return true;
+            });
             Assert.Equal(2, asked);
             Assert.Equal(ConversionStatus.Cancelled, item.Status);
         }

@@ -22,8 +22,10 @@ namespace MultiFormatConverter.Tests
         public void FfmpegArgs_RawCommandAmrAlacVideoToAudioThreadsAndHardware()
         {
             var settings = new AppSettings { CpuThreadsPerTask = 2 };
-            Assert.Equal("-i \"/in/a.wav\" -c:a amr_nb -ar 8000 -ac 1 \"/out/a.amr\" -threads 2",
+            Assert.Equal("-i \"/in/a.wav\" -c:a amr_nb -ar 8000 -ac 1 -threads 2 \"/out/a.amr\"",
                 CommandLineBuilder.BuildFfmpegArgs(Wav, Template("amr", "ffmpeg -i \"[输入文件]\" -c:a amr_nb [输出文件]"), settings, "/out/a.amr"));
+            Assert.Equal("-i \"/in/a.wav\" -c:a amr_nb -ar 8000 -ac 1 \"/out/a.amr\"",
+                CommandLineBuilder.BuildFfmpegArgs(Wav, Template("amr", "-i [输入文件] -c:a amr_nb \"[输出文件]\""), new AppSettings(), "/out/a.amr"));
             Assert.Equal("-i \"/in/a.wav\" -c:a amr_wb -ar 16000 -ac 1 -strict -2 -threads 2 -y \"/out/a.amr\"",
                 CommandLineBuilder.BuildFfmpegArgs(Wav, Template("amr", "-c:a amr_wb"), settings, "/out/a.amr"));
             Assert.Equal("-i \"/in/a.wav\" -c:a alac  -strict -2 -y -f ipod \"/out/a.m4a\"",
@@ -43,6 +45,24 @@ namespace MultiFormatConverter.Tests
                 CommandLineBuilder.BuildPandocArgs(md, Template("txt"), "/out/c.txt"));
             Assert.Equal("-s \"/in/c.md\" -o \"/out/c.docx\"",
                 CommandLineBuilder.BuildPandocArgs(md, Template("docx", "pandoc -s \"[输入文件]\" -o [输出文件]"), "/out/c.docx"));
+        }
+
+        [Fact]
+        public void TemplatesFile_ThatFailsToParse_IsLeftAsItIs()
+        {
+            string path = TemplateManager.GetTemplatesFilePath();
+            string broken = "[{\"TemplateName\": \"mine\", \"TargetFormat\": \"mp3\"}, {\"TemplateName\": ]";
+            File.WriteAllText(path, broken);
+            try
+            {
+                OnUiThread(() => new TemplateManager().LoadTemplates());
+                Assert.StartsWith("加载模板失败", Assert.Single(Messages));
+                Assert.Equal(broken, File.ReadAllText(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace MultiFormatConverter.Tests
         {
             SaveSettings();
             string output = NewDir();
-            decimal shownConcurrent = 0;
+            decimal shownConcurrent = 0, spunBelowOne = -1;
             object shownDuplicate = null;
             bool shownTray = false;
             int opened = 0;
@@ -32,7 +32,11 @@ namespace MultiFormatConverter.Tests
                 if (!(box is SettingsForm)) return false;
                 if (opened++ == 0)
                 {
-                    Field<NumericUpDown>(box, "numMaxConcurrent").Value = 3;
+                    var concurrent = Field<NumericUpDown>(box, "numMaxConcurrent");
+                    concurrent.Value = 1;
+                    concurrent.DownButton();   // 1-16
+                    spunBelowOne = concurrent.Value;
+                    concurrent.Value = 3;
                     Field<NumericUpDown>(box, "numCpuThreads").Value = 2;
                     Field<TextBox>(box, "txtDefaultOutput").Text = output;
                     Field<ComboBox>(box, "cboDuplicateAction").SelectedItem = DuplicateAction.Skip;
@@ -51,6 +55,7 @@ namespace MultiFormatConverter.Tests
             });
 
             var saved = AppSettings.Load();
+            Assert.Equal(1, spunBelowOne);
             Assert.Equal(3, saved.MaxConcurrentProcesses);
             Assert.Equal(2, saved.CpuThreadsPerTask);
             Assert.Equal(output, saved.DefaultOutputPath);

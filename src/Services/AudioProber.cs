@@ -96,8 +96,11 @@ namespace MultiFormatConverter.Services
                 using (var proc = new Process { StartInfo = psi2 })
                 {
                     proc.Start();
-                    await proc.StandardOutput.ReadToEndAsync();
+                    // stdout stays empty until exit, so stderr is read while it drains; a long
+                    // stream listing would otherwise fill the stderr pipe and stall ffmpeg.
+                    var stdoutTask = proc.StandardOutput.ReadToEndAsync();
                     string stderr = await proc.StandardError.ReadToEndAsync();
+                    await stdoutTask;
                     if (!proc.HasExited)
                     {
                         await Task.Delay(3000);

@@ -41,6 +41,10 @@ namespace MultiFormatConverter.Services
                     rawCmd = rawCmd.Substring("ffmpeg ".Length).TrimStart();
                 }
 
+                // 清理可能预置的引号，防止变成双引号嵌套（须在插入 AMR 参数之前）
+                rawCmd = rawCmd.Replace("\"[输入文件]\"", "[输入文件]");
+                rawCmd = rawCmd.Replace("\"[输出文件]\"", "[输出文件]");
+
                 // 将 AMR 推荐高质量采样参数无缝融入命令行
                 if (rawCmd.Contains("amr_nb") && !rawCmd.Contains("-ar "))
                 {
@@ -51,20 +55,16 @@ namespace MultiFormatConverter.Services
                     rawCmd = rawCmd.Replace("[输出文件]", "-ar 16000 -ac 1 [输出文件]");
                 }
 
-                // 清理可能预置的引号，防止变成双引号嵌套
-                rawCmd = rawCmd.Replace("\"[输入文件]\"", "[输入文件]");
-                rawCmd = rawCmd.Replace("\"[输出文件]\"", "[输出文件]");
-
                 // 添加绝对路径和双引号
                 rawCmd = rawCmd.Replace("[输入文件]", $"\"{file.SourcePath}\"");
                 rawCmd = rawCmd.Replace("[输出文件]", $"\"{outputPath}\"");
 
                 argsBuilder.Append(rawCmd);
 
-                // 补充多线程参数
+                // 补充多线程参数（放在输出文件之前，否则 ffmpeg 会忽略尾随选项）
                 if (settings.CpuThreadsPerTask > 0 && !ContainsParam(argsBuilder.ToString(), "-threads"))
                 {
-                    argsBuilder.AppendFormat(" -threads {0}", settings.CpuThreadsPerTask);
+                    argsBuilder.Replace($"\"{outputPath}\"", $"-threads {settings.CpuThreadsPerTask} \"{outputPath}\"");
                 }
 
                 // This branch returns early, so -strict, -y and -f ipod below never apply to raw
@@ -142,6 +142,12 @@ namespace MultiFormatConverter.Services
                 !ContainsParam(argsBuilder.ToString(), "-f "))
             {
                 argsBuilder.Append("-f ipod ");
+            }
+            // ffmpeg 不认识 .rmvb 扩展名，须指定 RealMedia 容器
+            else if (string.Equals(template.TargetFormat, "rmvb", StringComparison.OrdinalIgnoreCase) &&
+                !ContainsParam(argsBuilder.ToString(), "-f"))
+            {
+                argsBuilder.Append("-f rm ");
             }
 
             // 输出文件路径

@@ -62,6 +62,7 @@ namespace MultiFormatConverter.Services
         public void LoadTemplates()
         {
             string filePath = GetTemplatesFilePath();
+            bool loadFailed = false;
             if (File.Exists(filePath))
             {
                 try
@@ -75,9 +76,10 @@ namespace MultiFormatConverter.Services
                 {
                     MessageBox.Show(string.Format("加载模板失败: {0}\n将使用默认模板。", ex.Message),
                         "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    // After a failed parse, the unreadable file is overwritten with built-ins only
-                    // by the SaveTemplates call below, so any user templates in it are lost.
+                    // After a failed parse the file is left as it is, so the user templates in it
+                    // can still be mended by hand.
                     _templates = new List<ConversionTemplate>();
+                    loadFailed = true;
                 }
             }
 
@@ -86,9 +88,9 @@ namespace MultiFormatConverter.Services
 
             // 始终强制注入完整的内置高级模板（包含无损FLAC等）
             CreateDefaultTemplates();
-            // The file is rewritten on every load, so built-ins get new timestamps each start;
-            // their Ids are stable (see AddBuiltInTemplate).
-            SaveTemplates();
+            // The file is rewritten on every successful load, so built-ins get new timestamps
+            // each start; their Ids are stable (see AddBuiltInTemplate).
+            if (!loadFailed) SaveTemplates();
         }
 
         /// <summary>
@@ -355,14 +357,14 @@ namespace MultiFormatConverter.Services
             AddBuiltInTemplate("RM 标准", "rm", FileCategory.Video, new Dictionary<string, string>
             {
                 { "VideoEncoder", "rv20" }, { "VideoBitRate", "800k" },
-                { "AudioEncoder", "cook" }, { "AudioBitRate", "128k" }
-            }, "-c:v rv20 -b:v 800k -c:a cook -b:a 128k");
+                { "AudioEncoder", "ac3" }, { "AudioBitRate", "128k" }
+            }, "-c:v rv20 -b:v 800k -c:a ac3 -b:a 128k");
 
             AddBuiltInTemplate("RMVB 标准", "rmvb", FileCategory.Video, new Dictionary<string, string>
             {
                 { "VideoEncoder", "rv20" }, { "VideoBitRate", "1000k" },
-                { "AudioEncoder", "cook" }, { "AudioBitRate", "128k" }
-            }, "-c:v rv20 -b:v 1000k -c:a cook -b:a 128k");
+                { "AudioEncoder", "ac3" }, { "AudioBitRate", "128k" }
+            }, "-c:v rv20 -b:v 1000k -c:a ac3 -b:a 128k");
 
             // 图片模板
             AddBuiltInTemplate("JPEG 标准", "jpg", FileCategory.Image, new Dictionary<string, string>
