@@ -270,8 +270,8 @@ namespace MultiFormatConverter
             {
                 string ffmpeg = _settings.FfmpegPath;
                 if (!File.Exists(ffmpeg)) throw new Exception("未找到 ffmpeg.exe，请在设置中配置路径。");
-                // ffprobe is expected beside ffmpeg.exe. If it is absent, every duration falls
-                // back to 100 s.
+                // ffprobe is expected beside ffmpeg.exe. If it is absent, every duration is 0 and
+                // the total falls back to 100 s below.
                 string ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg), "ffprobe.exe");
 
                 string[] files = new string[lstMergeFiles.Items.Count];
@@ -280,6 +280,8 @@ namespace MultiFormatConverter
                 bool crossfade = chkMergeCrossfade.Checked;
                 int fadeDur = (int)numMergeFadeDuration.Value;
                 string ext = cboMergeFormat.SelectedItem?.ToString();
+                // The chosen target format decides the written file's extension and so its format.
+                output = Path.ChangeExtension(output, ext);
 
                 string tplName = cboMergeTemplate.SelectedItem?.ToString();
                 var tpl = _templateManager.Templates.FirstOrDefault(t => t.TemplateName == tplName && t.SourceCategory == FileCategory.Audio);
@@ -299,8 +301,7 @@ namespace MultiFormatConverter
                     // shorter. Three 60 s files with a 2 s fade give 180 - 2*2 = 176 s.
                     totalDuration -= (fadeDur * (files.Length - 1));
                 }
-                // Keeps a positive divisor for progress; 100 matches the fallback
-                // GetAudioDurationAsync returns.
+                // Keeps a positive divisor for progress when no duration could be probed.
                 if (totalDuration <= 0) totalDuration = 100;
 
                 lblStatus.Text = "正在合并音频...";
@@ -314,10 +315,19 @@ namespace MultiFormatConverter
                     // becomes '\'' (close, escaped quote, reopen).
                     File.WriteAllLines(listFile, files.Select(f => $"file '{f.Replace("'", "'\\''")}'"));
                     // -safe 0 lets the list hold absolute paths. -c copy joins without
-                    // re-encoding, so this path is used only with no crossfade and no template.
-                    string args = $"-y -f concat -safe 0 -i \"{listFile}\" -c copy \"{output}\"";
-                    await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
-                    File.Delete(listFile);
+                    // re-encoding, so this path is used only with no crossfade and no template, and
+                    // copies only when every input already has the target format; otherwise
+                    // ffmpeg encodes with the format's default encoder.
+                    string copyArg = files.All(f => Path.GetExtension(f).TrimStart('.').Equals(ext, StringComparison.OrdinalIgnoreCase)) ? "-c copy" : "";
+                    string args = $"-y -f concat -safe 0 -i \"{listFile}\" {copyArg} \"{output}\"";
+                    try
+                    {
+                        await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
+                    }
+                    finally
+                    {
+                        File.Delete(listFile);
+                    }
                 }
                 else
                 {
@@ -448,8 +458,7 @@ namespace MultiFormatConverter
 
                 // 获取总时长
                 double totalDuration = await GetAudioDurationAsync(ffprobe, input);
-                // Probe failures return 100, not zero, so this rejects only a probed duration of
-                // zero or less.
+                // Probe failures return 0, so a duration that could not be probed is rejected here.
                 if (totalDuration <= 0) throw new Exception("无法获取音频时长，或音频无效。");
 
                 double segmentDuration = splitValue;
@@ -464,12 +473,14 @@ namespace MultiFormatConverter
 
                 if (!fade && string.IsNullOrWhiteSpace(encArgs))
                 {
-                    // 简单分割 (快速，无重编码，但可能不够精确)
+                    // 简单分割 (快速，同格式时无重编码，但可能不够精确)
                     string outPattern = Path.Combine(outputDir, $"{baseName}_part%03d.{ext}");
                     // The segment muxer numbers files from _part000, while the per-part path below
                     // numbers from _part001. One ffmpeg run covers the whole input, so
-                    // totalDuration is the progress divisor.
-                    string args = $"-y -i \"{input}\" -f segment -segment_time {segmentDuration} -c copy \"{outPattern}\"";
+                    // totalDuration is the progress divisor. Streams are copied only into the
+                    // input's own format; another format is encoded with its default encoder.
+                    string copyArg = Path.GetExtension(input).TrimStart('.').Equals(ext, StringComparison.OrdinalIgnoreCase) ? "-c copy" : "";
+                    string args = $"-y -i \"{input}\" -f segment -segment_time {segmentDuration} {copyArg} \"{outPattern}\"";
                     await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
                 }
                 else
@@ -535,9 +546,8 @@ namespace MultiFormatConverter
         // 辅助方法：获取音频时长
         private async Task<double> GetAudioDurationAsync(string ffprobe, string file)
         {
-            // A missing ffprobe yields 100 s per file, so callers still get a positive duration
-            // for progress.
-            if (!File.Exists(ffprobe)) return 100; // fallback
+            // A missing ffprobe or unreadable output yields 0, which callers treat as unknown.
+            if (!File.Exists(ffprobe)) return 0; // fallback
             
             var psi = new ProcessStartInfo
             {
@@ -559,7 +569,7 @@ namespace MultiFormatConverter
                 if (double.TryParse(output.Trim(), out double dur))
                     return dur;
             }
-            return 100;
+            return 0;
         }
 
         // 辅助方法：运行 FFmpeg 并解析输出进度
@@ -605,8 +615,9 @@ namespace MultiFormatConverter
                                     int pct = (int)(baseProgress + ((currentSec / totalDuration) * progressScale));
                                     if (pct > 100) pct = 100;
                                     // The handler runs off the UI thread, so the bar is set
-                                    // through Invoke.
-                                    this.Invoke(new Action(() => progressBar.Value = pct));
+                                    // through Invoke. Lines still buffered after the form was
+                                    // closed and disposed are dropped.
+                                    try { this.Invoke(new Action(() => progressBar.Value = pct)); } catch (InvalidOperationException) { }
                                 }
                             }
                         }

@@ -180,6 +180,9 @@ namespace MultiFormatConverter
                 string output = txtMergeOutput.Text;
                 bool isVertical = radMergeVertical.Checked;
                 string fmt = cboMergeFormat.SelectedItem?.ToString() ?? "jpg";
+                // The chosen target format decides the written file's extension, from which
+                // Magick.NET takes the format.
+                output = Path.ChangeExtension(output, fmt);
 
                 string? tplName = cboMergeTemplate.SelectedItem?.ToString();
                 var template = _templateManager.Templates.FirstOrDefault(t => t.TemplateName == tplName && t.SourceCategory == FileCategory.Image);

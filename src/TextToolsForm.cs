@@ -239,7 +239,7 @@ namespace MultiFormatConverter
 
             // The temp file carries .md because its content is Markdown: file names are written as
             // "# " headings and the converter is given markdown input.
-            string tempFile = Path.GetTempFileName() + ".md";
+            string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".md");
             try
             {
                 // The list, paths and combo selections are read here on the UI thread so the
@@ -414,30 +414,37 @@ namespace MultiFormatConverter
                         int currentLines = 0;
                         StreamWriter? writer = null;
 
-                        foreach (var line in File.ReadLines(input))
+                        // The open part is also closed on cancel or error, so it is flushed.
+                        try
                         {
-                            _cts.Token.ThrowIfCancellationRequested();
-                            // The first part is opened lazily on the first line, so an empty input
-                            // file produces no output files.
-                            if (writer == null || currentLines >= splitValue)
+                            foreach (var line in File.ReadLines(input))
                             {
-                                writer?.Dispose();
-                                // D3 pads to at least three digits, e.g. name_part007.txt. From
-                                // part 1000 on, the names get four digits.
-                                writer = new StreamWriter(Path.Combine(outputDir, $"{baseName}_part{partNum:D3}{ext}"), false, Encoding.UTF8);
-                                partNum++;
-                                currentLines = 0;
+                                _cts.Token.ThrowIfCancellationRequested();
+                                // The first part is opened lazily on the first line, so an empty input
+                                // file produces no output files.
+                                if (writer == null || currentLines >= splitValue)
+                                {
+                                    writer?.Dispose();
+                                    // D3 pads to at least three digits, e.g. name_part007.txt. From
+                                    // part 1000 on, the names get four digits.
+                                    writer = new StreamWriter(Path.Combine(outputDir, $"{baseName}_part{partNum:D3}{ext}"), false, Encoding.UTF8);
+                                    partNum++;
+                                    currentLines = 0;
+                                }
+                                writer.WriteLine(line);
+                                currentLines++;
+                                // The +2 assumes a CRLF line ending, so the percentage is approximate
+                                // and is clamped below. For example, a 10-character ASCII line counts
+                                // as 12 bytes.
+                                processed += Encoding.UTF8.GetByteCount(line) + 2;
+                                int pct = (int)((processed * 100) / fileSize);
+                                this.Invoke((Action)(() => progressBar.Value = Math.Min(pct, 100)));
                             }
-                            writer.WriteLine(line);
-                            currentLines++;
-                            // The +2 assumes a CRLF line ending, so the percentage is approximate
-                            // and is clamped below. For example, a 10-character ASCII line counts
-                            // as 12 bytes.
-                            processed += Encoding.UTF8.GetByteCount(line) + 2;
-                            int pct = (int)((processed * 100) / fileSize);
-                            this.Invoke((Action)(() => progressBar.Value = Math.Min(pct, 100)));
                         }
-                        writer?.Dispose();
+                        finally
+                        {
+                            writer?.Dispose();
+                        }
                     }
                     else if (byChars)
                     {
@@ -445,48 +452,55 @@ namespace MultiFormatConverter
                         int currentChars = 0;
                         StreamWriter? writer = null;
 
-                        using (var reader = new StreamReader(input))
+                        // The open part is also closed on cancel or error, so it is flushed.
+                        try
                         {
-                            char[] buffer = new char[4096];
-                            int read;
-                            while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+                            using (var reader = new StreamReader(input))
                             {
-                                _cts.Token.ThrowIfCancellationRequested();
-                                int bufIdx = 0;
-                                while (bufIdx < read)
+                                char[] buffer = new char[4096];
+                                int read;
+                                while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
                                 {
-                                    if (writer == null)
+                                    _cts.Token.ThrowIfCancellationRequested();
+                                    int bufIdx = 0;
+                                    while (bufIdx < read)
                                     {
-                                        writer = new StreamWriter(Path.Combine(outputDir, $"{baseName}_part{partNum:D3}{ext}"), false, Encoding.UTF8);
-                                    }
-                                    // capacity is always at least 1, because splitValue is at
-                                    // least 1 (the NumericUpDown minimum) and currentChars is
-                                    // reset as soon as it reaches splitValue. Each pass therefore
-                                    // writes something. With splitValue 1000 and a 4096-char
-                                    // buffer, the parts are 1000 chars each.
-                                    int capacity = splitValue - currentChars;
-                                    int toWrite = Math.Min(read - bufIdx, capacity);
-                                    writer.Write(buffer, bufIdx, toWrite);
-                                    bufIdx += toWrite;
-                                    currentChars += toWrite;
+                                        if (writer == null)
+                                        {
+                                            writer = new StreamWriter(Path.Combine(outputDir, $"{baseName}_part{partNum:D3}{ext}"), false, Encoding.UTF8);
+                                        }
+                                        // capacity is always at least 1, because splitValue is at
+                                        // least 1 (the NumericUpDown minimum) and currentChars is
+                                        // reset as soon as it reaches splitValue. Each pass therefore
+                                        // writes something. With splitValue 1000 and a 4096-char
+                                        // buffer, the parts are 1000 chars each.
+                                        int capacity = splitValue - currentChars;
+                                        int toWrite = Math.Min(read - bufIdx, capacity);
+                                        writer.Write(buffer, bufIdx, toWrite);
+                                        bufIdx += toWrite;
+                                        currentChars += toWrite;
 
-                                    // The next part is opened only when more text arrives, so
-                                    // input that ends exactly on a boundary leaves no empty
-                                    // trailing file.
-                                    if (currentChars >= splitValue)
-                                    {
-                                        writer.Dispose();
-                                        writer = null;
-                                        partNum++;
-                                        currentChars = 0;
+                                        // The next part is opened only when more text arrives, so
+                                        // input that ends exactly on a boundary leaves no empty
+                                        // trailing file.
+                                        if (currentChars >= splitValue)
+                                        {
+                                            writer.Dispose();
+                                            writer = null;
+                                            partNum++;
+                                            currentChars = 0;
+                                        }
                                     }
+                                    processed += Encoding.UTF8.GetByteCount(buffer, 0, read);
+                                    int pct = (int)((processed * 100) / fileSize);
+                                    this.Invoke((Action)(() => progressBar.Value = Math.Min(pct, 100)));
                                 }
-                                processed += Encoding.UTF8.GetByteCount(buffer, 0, read);
-                                int pct = (int)((processed * 100) / fileSize);
-                                this.Invoke((Action)(() => progressBar.Value = Math.Min(pct, 100)));
                             }
                         }
-                        writer?.Dispose();
+                        finally
+                        {
+                            writer?.Dispose();
+                        }
                     }
                     else if (byRegex)
                     {
@@ -507,14 +521,14 @@ namespace MultiFormatConverter
                         for (int i = 0; i < matches.Count; i++)
                         {
                             _cts.Token.ThrowIfCancellationRequested();
-                            int start = matches[i].Index;
-                            // Each chunk runs from one match to the next. The last chunk runs to
-                            // the end of the file.
+                            // Each chunk runs from one match to the next. The first chunk also takes
+                            // any text before the first match, and the last runs to the end.
+                            int start = i == 0 ? 0 : matches[i].Index;
                             int end = (i == matches.Count - 1) ? content.Length : matches[i + 1].Index;
                             string chunk = content.Substring(start, end - start);
 
-                            // The first non-empty line of the chunk, i.e. the matched heading
-                            // line, becomes part of the file name.
+                            // The first non-empty line of the chunk, the matched heading line or the
+                            // first chunk's preface, becomes part of the file name.
                             string titleLine = chunk.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)[0];
                             string invalidChars = new string(Path.GetInvalidFileNameChars());
                             // Each character that is invalid in a file name becomes "_", and the
@@ -580,6 +594,8 @@ namespace MultiFormatConverter
                 else tcs.TrySetException(new Exception($"退出码 {process.ExitCode}"));
             };
             process.Start();
+            // stderr is drained and discarded, so warnings cannot fill the pipe and stall it.
+            process.BeginErrorReadLine();
 
             // Registered after Start so there is a process to kill. If the token is already
             // cancelled, Register runs the callback at once.

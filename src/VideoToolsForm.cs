@@ -187,7 +187,8 @@ namespace MultiFormatConverter
 
                 string[] files = new string[lstMergeFiles.Items.Count];
                 lstMergeFiles.Items.CopyTo(files, 0);
-                string output = txtMergeOutput.Text;
+                // The chosen target format decides the written file's extension and so its format.
+                string output = Path.ChangeExtension(txtMergeOutput.Text, cboMergeFormat.SelectedItem?.ToString());
 
                 string tplName = cboMergeTemplate.SelectedItem?.ToString();
                 var tpl = _templateManager.Templates.FirstOrDefault(t => t.TemplateName == tplName && t.SourceCategory == FileCategory.Video);
@@ -213,8 +214,14 @@ namespace MultiFormatConverter
                 // -safe 0 lets the concat demuxer accept the absolute paths written to the list
                 // file.
                 string args = $"-y -f concat -safe 0 -i \"{listFile}\" {encArgs} \"{output}\"";
-                await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
-                File.Delete(listFile);
+                try
+                {
+                    await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
+                }
+                finally
+                {
+                    File.Delete(listFile);
+                }
 
                 lblStatus.Text = "合并完成！";
                 MessageBox.Show("视频合并完成！", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -411,8 +418,9 @@ namespace MultiFormatConverter
                                     if (pct > 100) pct = 100;
                                     if (pct < 0) pct = 0;
                                     // ErrorDataReceived runs off the UI thread, so the progress
-                                    // bar is updated through Invoke.
-                                    Invoke(new Action(() => progressBar.Value = pct));
+                                    // bar is updated through Invoke. Lines still buffered after
+                                    // the form was closed and disposed are dropped.
+                                    try { Invoke(new Action(() => progressBar.Value = pct)); } catch (InvalidOperationException) { }
                                 }
                             }
                         }

@@ -25,8 +25,11 @@ namespace MultiFormatConverter.Tests
                     form.Show();
                     Field<ListBox>(form, "lstMergeFiles").Items.AddRange(new[] { a, b });
                     var output = Field<TextBox>(form, "txtMergeOutput");
-                    output.Text = Path.Combine(dir, "copy.wav");
+                    output.Text = Path.Combine(dir, "joined.wav");   // the target format stays mp3
                     Assert.Equal("音频合并完成！", ClickAndWait(form, "BtnStartMerge_Click"));
+                    Field<ComboBox>(form, "cboMergeFormat").SelectedItem = "wav";
+                    output.Text = Path.Combine(dir, "copy.wav");
+                    ClickAndWait(form, "BtnStartMerge_Click");
                     Field<CheckBox>(form, "chkMergeCrossfade").Checked = true;
                     Field<NumericUpDown>(form, "numMergeFadeDuration").Value = 1;
                     output.Text = Path.Combine(dir, "fade.wav");
@@ -37,19 +40,22 @@ namespace MultiFormatConverter.Tests
                     ClickAndWait(form, "BtnStartMerge_Click");
                 }
             });
+            Assert.Equal("mp3", Probe(Path.Combine(dir, "joined.mp3"), "stream=codec_name"));
             Assert.Equal(4, Duration(Path.Combine(dir, "copy.wav")), 1);
             Assert.Equal(3, Duration(Path.Combine(dir, "fade.wav")), 1);
             Assert.Equal("320000", Probe(Path.Combine(dir, "tpl.mp3"), "stream=bit_rate"));
         }
 
         [Fact]
-        public void Audio_SplitByDurationAndByPartsWithFades()
+        public void Audio_SplitByDurationAndByPartsWithFades_NeedsTheDuration()
         {
             SaveSettings();
-            string dir = NewDir(), byTime = Path.Combine(dir, "t"), byParts = Path.Combine(dir, "p");
-            Directory.CreateDirectory(byTime);
-            Directory.CreateDirectory(byParts);
-            string input = Tone(dir, "a.wav", 4);
+            string dir = NewDir(), byTime = Path.Combine(dir, "t"), byParts = Path.Combine(dir, "p"), toMp3 = Path.Combine(dir, "m");
+            string noProbe = Path.Combine(dir, "ffmpeg.exe"), unknown = Path.Combine(dir, "u");
+            foreach (string d in new[] { byTime, byParts, toMp3, unknown }) Directory.CreateDirectory(d);
+            string input = Tone(dir, "a.wav", 4), longInput = Tone(dir, "long.wav", 120);
+            Tool("ln", $"-s \"{Path.Combine(ProgramDir, "tools", "ffmpeg.exe")}\" \"{noProbe}\"");   // no ffprobe.exe beside it
+            string failure = null;
             OnUiThread(() =>
             {
                 using (var form = new AudioToolsForm(AppSettings.Load()))
@@ -65,11 +71,31 @@ namespace MultiFormatConverter.Tests
                     Field<CheckBox>(form, "chkSplitFade").Checked = true;
                     Field<TextBox>(form, "txtSplitOutput").Text = byParts;
                     ClickAndWait(form, "BtnStartSplit_Click");
+                    Field<RadioButton>(form, "radSplitDuration").Checked = true;
+                    Field<NumericUpDown>(form, "numSplitValue").Value = 2;
+                    Field<CheckBox>(form, "chkSplitFade").Checked = false;
+                    Field<ComboBox>(form, "cboSplitFormat").SelectedItem = "mp3";
+                    Field<TextBox>(form, "txtSplitOutput").Text = toMp3;
+                    ClickAndWait(form, "BtnStartSplit_Click");
+                }
+                var settings = AppSettings.Load();
+                settings.FfmpegPath = noProbe;
+                using (var form = new AudioToolsForm(settings))
+                {
+                    form.Show();
+                    Field<TextBox>(form, "txtSplitInput").Text = longInput;
+                    Field<RadioButton>(form, "radSplitSegments").Checked = true;
+                    Field<CheckBox>(form, "chkSplitFade").Checked = true;
+                    Field<TextBox>(form, "txtSplitOutput").Text = unknown;
+                    failure = ClickAndWait(form, "BtnStartSplit_Click");
                 }
             });
             Assert.Equal(new[] { "a_part000.wav", "a_part001.wav" }, Directory.GetFiles(byTime).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(4, Directory.GetFiles(byParts, "a_part00?.wav").Length);
             Assert.Equal(1, Duration(Path.Combine(byParts, "a_part004.wav")), 1);
+            Assert.Equal("mp3", Probe(Path.Combine(toMp3, "a_part001.mp3"), "stream=codec_name"));
+            Assert.Equal("分割失败: 无法获取音频时长，或音频无效。", failure);   // not a 100 s guess
+            Assert.Empty(Directory.GetFiles(unknown));
         }
 
         [Fact]
@@ -87,7 +113,7 @@ namespace MultiFormatConverter.Tests
                 {
                     form.Show();
                     Field<ListBox>(form, "lstMergeFiles").Items.AddRange(new[] { a, b });
-                    Field<TextBox>(form, "txtMergeOutput").Text = merged;
+                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "m");   // mp4 by the target format
                     Assert.Equal("视频合并完成！", ClickAndWait(form, "BtnStartMerge_Click"));
                     Field<TextBox>(form, "txtSplitInput").Text = merged;
                     Field<TextBox>(form, "txtSplitOutput").Text = parts;
@@ -114,11 +140,13 @@ namespace MultiFormatConverter.Tests
                     form.Show();
                     Field<ListBox>(form, "lstMergeFiles").Items.AddRange(new[] { a, b });
                     Field<RadioButton>(form, "radMergeHorizontal").Checked = true;
-                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "h.png");
+                    Field<ComboBox>(form, "cboMergeFormat").SelectedItem = "png";
+                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "h");   // the format gives the extension
                     Assert.Equal("图片合并完成！", ClickAndWait(form, "BtnStartMerge_Click"));
                     Field<RadioButton>(form, "radMergeVertical").Checked = true;
                     Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "v.png");
                     ClickAndWait(form, "BtnStartMerge_Click");
+                    Field<ComboBox>(form, "cboMergeFormat").SelectedItem = "jpg";
                     Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "plain.jpg");
                     ClickAndWait(form, "BtnStartMerge_Click");
                     Field<ComboBox>(form, "cboMergeTemplate").SelectedItem = "JPEG 标准";
@@ -146,6 +174,7 @@ namespace MultiFormatConverter.Tests
             SaveSettings();
             string dir = NewDir();
             string a = Write(dir, "a.txt", "alpha"), b = Write(dir, "b.txt", "beta");
+            string refs = Write(dir, "refs.md", string.Concat(Enumerable.Range(0, 2000).Select(i => $"[home]: http://example.org/{i}\n")));
             string preview = null;
             bool undo = false;
             OnUiThread(() =>
@@ -161,6 +190,10 @@ namespace MultiFormatConverter.Tests
                     Field<ComboBox>(form, "cboMergeFormat").SelectedItem = "docx";
                     Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "m.docx");
                     Assert.Equal("合并与格式转换完成！", ClickAndWait(form, "BtnStartMerge_Click"));
+                    Field<ListBox>(form, "lstMergeFiles").Items.Clear();
+                    Field<ListBox>(form, "lstMergeFiles").Items.Add(refs);   // ~140 KB of warnings from the converter
+                    Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "refs.docx");
+                    Assert.Equal("合并与格式转换完成！", ClickAndWait(form, "BtnStartMerge_Click"));
                     undo = true;
                     Field<TextBox>(form, "txtMergeOutput").Text = Path.Combine(dir, "undone.txt");
                     Field<ComboBox>(form, "cboMergeFormat").SelectedItem = "txt";
@@ -170,13 +203,14 @@ namespace MultiFormatConverter.Tests
             }, box =>
             {
                 if (!(box is TextPreviewForm)) return false;
-                preview = box.Controls.OfType<TextBox>().Single().Text;
+                preview = preview ?? box.Controls.OfType<TextBox>().Single().Text;
                 Call(box, undo ? "BtnUndo_Click" : "BtnConfirm_Click", box, System.EventArgs.Empty);
                 return true;
             });
             Assert.Matches(@"# a\.txt\s+alpha\s+# b\.txt\s+beta", File.ReadAllText(Path.Combine(dir, "m.txt")));
             Assert.Contains("beta", preview);
             Assert.True(new FileInfo(Path.Combine(dir, "m.docx")).Length > 0);
+            Assert.True(new FileInfo(Path.Combine(dir, "refs.docx")).Length > 0);
             Assert.False(File.Exists(Path.Combine(dir, "undone.txt")));
         }
 
@@ -185,7 +219,7 @@ namespace MultiFormatConverter.Tests
         {
             SaveSettings();
             string dir = NewDir();
-            string input = Write(dir, "book.txt", "第1章 开始\nline one\nline two\n第2章 结束\nline three\n");
+            string input = Write(dir, "book.txt", "序\n第1章 开始\nline one\n第2章 结束\nline three\n");
             string lines = Path.Combine(dir, "l"), chars = Path.Combine(dir, "c"), regex = Path.Combine(dir, "r");
             foreach (string d in new[] { lines, chars, regex }) Directory.CreateDirectory(d);
             OnUiThread(() =>
@@ -209,9 +243,10 @@ namespace MultiFormatConverter.Tests
                 }
             });
             Assert.Equal(3, Directory.GetFiles(lines).Length);
-            Assert.Equal("line two\n第2章 结束\n", File.ReadAllText(Path.Combine(lines, "book_part002.txt")).Replace("\r", ""));
-            Assert.Equal(5, Directory.GetFiles(chars).Length);   // 43 characters
-            Assert.Equal(new[] { "book_001_第1章 开始.txt", "book_002_第2章 结束.txt" }, Directory.GetFiles(regex).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("line one\n第2章 结束\n", File.ReadAllText(Path.Combine(lines, "book_part002.txt")).Replace("\r", ""));
+            Assert.Equal(4, Directory.GetFiles(chars).Length);   // 36 characters
+            Assert.Equal(new[] { "book_001_序.txt", "book_002_第2章 结束.txt" }, Directory.GetFiles(regex).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("序\n第1章 开始\nline one\n", File.ReadAllText(Path.Combine(regex, "book_001_序.txt")));   // the preface is kept
         }
     }
 }
