@@ -354,11 +354,11 @@ namespace MultiFormatConverter
                             filter.Append($"[0:a][1:a]acrossfade=d={fadeDur}[a1];");
                             for (int i = 1; i < files.Length - 1; i++)
                             {
-                                string inP = $"[a{i}]";
+                                string inLabel = $"[a{i}]";
                                 // The last step must be labelled [aout] because the command maps
                                 // that label.
-                                string outP = (i == files.Length - 2) ? "[aout]" : $"[a{i + 1}]";
-                                filter.Append($"{inP}[{i + 1}:a]acrossfade=d={fadeDur}{outP}");
+                                string outLabel = (i == files.Length - 2) ? "[aout]" : $"[a{i + 1}]";
+                                filter.Append($"{inLabel}[{i + 1}:a]acrossfade=d={fadeDur}{outLabel}");
                                 if (i < files.Length - 2) filter.Append(";");
                             }
                         }
@@ -492,11 +492,11 @@ namespace MultiFormatConverter
                         // Checked between parts. A cancel during a part kills that ffmpeg run
                         // inside RunFfmpegAsync.
                         _cts.Token.ThrowIfCancellationRequested();
-                        double startProps = i * segmentDuration;
+                        double partStart = i * segmentDuration;
                         // Only the last part is shortened, to whatever remains.
-                        double durProps = Math.Min(segmentDuration, totalDuration - startProps);
+                        double partDuration = Math.Min(segmentDuration, totalDuration - partStart);
                         // Stops on a zero or negative tail left by floating-point rounding.
-                        if (durProps <= 0) break;
+                        if (partDuration <= 0) break;
 
                         string outPath = Path.Combine(outputDir, $"{baseName}_part{i + 1:D3}.{ext}");
                         
@@ -504,22 +504,22 @@ namespace MultiFormatConverter
                         if (fade)
                         {
                             // 计算淡出开始时间
-                            double fadeOutSt = durProps - fadeDur;
+                            double fadeOutStart = partDuration - fadeDur;
                             // When a part is shorter than the fade, the fade-out starts at 0 and
                             // overlaps the fade-in. A 5 s part with a 2 s fade fades out from 3 s.
-                            if (fadeOutSt < 0) fadeOutSt = 0;
-                            filter = $"-af \"afade=t=in:st=0:d={fadeDur},afade=t=out:st={fadeOutSt}:d={fadeDur}\"";
+                            if (fadeOutStart < 0) fadeOutStart = 0;
+                            filter = $"-af \"afade=t=in:st=0:d={fadeDur},afade=t=out:st={fadeOutStart}:d={fadeDur}\"";
                         }
 
                         // -ss and -t before -i apply to the input, so ffmpeg seeks in the source
-                        // and reads only durProps seconds.
-                        string args = $"-y -ss {startProps} -t {durProps} -i \"{input}\" {filter} {encArgs} \"{outPath}\"";
+                        // and reads only partDuration seconds.
+                        string args = $"-y -ss {partStart} -t {partDuration} -i \"{input}\" {filter} {encArgs} \"{outPath}\"";
                         
                         double currentProgress = ((double)i / parts) * 100;
                         // Each part's progress spans 100/parts points from a base of i/parts*100.
-                        // durProps is the divisor because ffmpeg's time= counts from the part's
+                        // partDuration is the divisor because ffmpeg's time= counts from the part's
                         // start. With three parts and the second half done: 33.3 + 0.5*33.3 = 50.
-                        await RunFfmpegAsync(ffmpeg, args, durProps, _cts.Token, currentProgress, 100.0 / parts);
+                        await RunFfmpegAsync(ffmpeg, args, partDuration, _cts.Token, currentProgress, 100.0 / parts);
                     }
                 }
 

@@ -51,7 +51,7 @@ namespace MultiFormatConverter
             this.lbExtensions.SelectedIndexChanged += LbExtensions_SelectedIndexChanged;
             this.cboTemplate.SelectedIndexChanged += CboTemplate_SelectedIndexChanged;
             this.cboTargetFormat.SelectedIndexChanged += CboTargetFormat_SelectedIndexChanged;
-            this.cboTplSourceFormat.SelectedIndexChanged += (s, e) => UpdateTab3Preview();
+            this.cboTplSourceFormat.SelectedIndexChanged += (s, e) => UpdateTplPreview();
 
             // Settings must load before the engine and the template combo are set up, because both
             // read _settings.
@@ -1401,7 +1401,7 @@ namespace MultiFormatConverter
             string oldSource = cboTplSourceFormat.Text;
             cboTplSourceFormat.Items.Clear();
             // "不限" stands for an empty SourceFormat. The same literal is tested in
-            // UpdateTab3Preview, BtnTplSave_Click and BtnTplAddNew_Click.
+            // UpdateTplPreview, BtnTplSave_Click and BtnTplAddNew_Click.
             cboTplSourceFormat.Items.Add("不限");
             foreach (var inputFmt in FormatDefinitions.GetInputFormats(category))
             {
@@ -1414,7 +1414,7 @@ namespace MultiFormatConverter
                 cboTplSourceFormat.SelectedIndex = 0;
 
             BuildDynamicParamsPanelForCategory(category, selectedFmt, null);
-            UpdateTab3Preview();
+            UpdateTplPreview();
         }
 
         private void BuildDynamicParamsPanel(ConversionTemplate tpl)
@@ -1644,7 +1644,7 @@ namespace MultiFormatConverter
                     cbo.SelectedIndex = 0;
                 }
 
-                cbo.TextChanged += (s, e) => UpdateTab3Preview();
+                cbo.TextChanged += (s, e) => UpdateTplPreview();
                 inputCtrl = cbo;
             }
             else
@@ -1660,7 +1660,7 @@ namespace MultiFormatConverter
                 {
                     txt.Text = val;
                 }
-                txt.TextChanged += (s, e) => UpdateTab3Preview();
+                txt.TextChanged += (s, e) => UpdateTplPreview();
                 inputCtrl = txt;
             }
 
@@ -1685,7 +1685,7 @@ namespace MultiFormatConverter
                 // CollectDynamicParams writes, so values round-trip.
                 chk.Checked = (val == "true");
             }
-            chk.CheckedChanged += (s, e) => UpdateTab3Preview();
+            chk.CheckedChanged += (s, e) => UpdateTplPreview();
 
             panelDynamicParams.Controls.Add(chk);
             y += 28;
@@ -1723,7 +1723,7 @@ namespace MultiFormatConverter
         /// Builds a throwaway template only for the preview. The category comes from the source
         /// format when one is set and known, and falls back to the target format.
         /// </summary>
-        private void UpdateTab3Preview()
+        private void UpdateTplPreview()
         {
             string src = cboTplSourceFormat.Text.Trim();
             if (src == "不限") src = "";

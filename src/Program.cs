@@ -460,8 +460,8 @@ namespace MultiFormatConverter
             using (var cts = new CancellationTokenSource())
             {
                 // The token source is never cancelled, so headless runs always process every file.
-                var extraOptions = new Dictionary<string, string>();
-                await engine.StartConversionAsync(filesToConvert, template, extraOptions, outputPath, cts);
+                var extensionRules = new Dictionary<string, string>();
+                await engine.StartConversionAsync(filesToConvert, template, extensionRules, outputPath, cts);
             }
 
             Console.WriteLine("\n================ 输出文件列表 ================");

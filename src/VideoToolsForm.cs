@@ -399,14 +399,14 @@ namespace MultiFormatConverter
                         // ffmpeg writes progress to stderr as "time=HH:MM:SS.xx". For example,
                         // "time=00:01:30.50 bitrate=..." gives 90.5 s, which against a 180 s total
                         // is 50%.
-                        var match = e.Data.IndexOf("time=");
-                        if (match >= 0)
+                        var timeIdx = e.Data.IndexOf("time=");
+                        if (timeIdx >= 0)
                         {
-                            var tStr = e.Data.Substring(match + 5);
-                            var spaceIdx = tStr.IndexOf(' ');
-                            if (spaceIdx >= 0) tStr = tStr.Substring(0, spaceIdx);
+                            var timeStr = e.Data.Substring(timeIdx + 5);
+                            var spaceIdx = timeStr.IndexOf(' ');
+                            if (spaceIdx >= 0) timeStr = timeStr.Substring(0, spaceIdx);
 
-                            if(TimeSpan.TryParse(tStr, out var ts))
+                            if(TimeSpan.TryParse(timeStr, out var ts))
                             {
                                 double current = ts.TotalSeconds;
                                 if(totalDuration > 0)

@@ -27,7 +27,7 @@ namespace MultiFormatConverter.Services
             }
 
             // 2. 核心输入路径
-            string template_raw = "";
+            string templateArgs = "";
             // A raw command containing the input placeholder controls the full argument order.
             // Only a thread count may be added to it.
             if (!string.IsNullOrEmpty(template.RawCommandLine) && template.RawCommandLine.Contains("[输入文件]"))
@@ -76,53 +76,53 @@ namespace MultiFormatConverter.Services
                 argsBuilder.AppendFormat("-i \"{0}\" ", file.SourcePath);
 
                 // 3. 解析模板参数
-                template_raw = "";
+                templateArgs = "";
                 // A raw command without placeholders is used as the options between the fixed
                 // input and the output.
                 if (!string.IsNullOrEmpty(template.RawCommandLine))
                 {
-                    template_raw = template.RawCommandLine.Trim();
+                    templateArgs = template.RawCommandLine.Trim();
                 }
                 else
                 {
-                    template_raw = BuildFfmpegParamsFromTemplate(template);
+                    templateArgs = BuildFfmpegParamsFromTemplate(template);
                 }
 
                 // 处理直接抽取音频参数
                 if (file.Category == FileCategory.Video && 
                     FormatDefinitions.GetCategory(template.TargetFormat) == FileCategory.Audio && 
-                    !template_raw.Contains("-vn"))
+                    !templateArgs.Contains("-vn"))
                 {
-                    template_raw = "-vn " + template_raw;
+                    templateArgs = "-vn " + templateArgs;
                 }
 
                 // Same AMR rule as above. Here "-ar" is matched without a trailing space, while
                 // "-ac " needs one.
-                if (template_raw.Contains("amr_nb") && !template_raw.Contains("-ar"))
+                if (templateArgs.Contains("amr_nb") && !templateArgs.Contains("-ar"))
                 {
-                    template_raw += " -ar 8000";
-                    if (!template_raw.Contains("-ac "))
+                    templateArgs += " -ar 8000";
+                    if (!templateArgs.Contains("-ac "))
                     {
-                        template_raw += " -ac 1";
+                        templateArgs += " -ac 1";
                     }
                 }
-                else if (template_raw.Contains("amr_wb") && !template_raw.Contains("-ar"))
+                else if (templateArgs.Contains("amr_wb") && !templateArgs.Contains("-ar"))
                 {
-                    template_raw += " -ar 16000";
-                    if (!template_raw.Contains("-ac "))
+                    templateArgs += " -ar 16000";
+                    if (!templateArgs.Contains("-ac "))
                     {
-                        template_raw += " -ac 1";
+                        templateArgs += " -ac 1";
                     }
                 }
             }
 
             // 允许使用实验性编码器
-            if (!template_raw.Contains("-strict"))
+            if (!templateArgs.Contains("-strict"))
             {
-                template_raw += " -strict -2";
+                templateArgs += " -strict -2";
             }
 
-            argsBuilder.Append(template_raw);
+            argsBuilder.Append(templateArgs);
             argsBuilder.Append(" ");
 
             // 4. 补充线程限制

@@ -724,19 +724,19 @@ namespace MultiFormatConverter.Services
 
             for (int i = 0; i < config.SelectedTrackIndices.Count; i++)
             {
-                int chIdx = config.SelectedTrackIndices[i];
+                int channelIdx = config.SelectedTrackIndices[i];
 
                 // channelIdx 为从 0 开始的声道编号
-                filterComplex.Append($"[0:a]pan=mono|c0=c{chIdx}[ch{chIdx}];");
+                filterComplex.Append($"[0:a]pan=mono|c0=c{channelIdx}[ch{channelIdx}];");
 
                 var customName = config.NamingPattern
                     .Replace("{filename}", baseName)
-                    .Replace("{channel}", (chIdx + 1).ToString())
+                    .Replace("{channel}", (channelIdx + 1).ToString())
                     .Replace("{ext}", "wav");
 
                 var outputPath = Path.Combine(outputDir, customName);
                 // pcm_s16le gives 16-bit WAV no matter what the source codec is.
-                mapArgs.Append($"-map \"[ch{chIdx}]\" -c:a pcm_s16le -y \"{outputPath}\" ");
+                mapArgs.Append($"-map \"[ch{channelIdx}]\" -c:a pcm_s16le -y \"{outputPath}\" ");
             }
 
             // The trailing ';' is trimmed because -filter_complex does not take an empty final
@@ -1296,8 +1296,8 @@ namespace MultiFormatConverter.Services
                         {
                             try
                             {
-                                string pagedImgDest = Path.Combine(imagesDir, string.Format("page_{0:D3}.{1}", pageNum, imgExt));
-                                File.Copy(imgFile, pagedImgDest, true);
+                                string pageImageDest = Path.Combine(imagesDir, string.Format("page_{0:D3}.{1}", pageNum, imgExt));
+                                File.Copy(imgFile, pageImageDest, true);
                             }
                             catch (Exception ex) { RaiseLog($"导出图片失败(第 {pageNum} 页): {ex.Message}"); }
                         }
@@ -1306,8 +1306,8 @@ namespace MultiFormatConverter.Services
                         {
                             try
                             {
-                                string psxtDest = Path.Combine(textsDir, string.Format("page_{0:D3}.txt", pageNum));
-                                File.WriteAllText(psxtDest, pageText, Encoding.UTF8);
+                                string pageTextDest = Path.Combine(textsDir, string.Format("page_{0:D3}.txt", pageNum));
+                                File.WriteAllText(pageTextDest, pageText, Encoding.UTF8);
                             }
                             catch (Exception ex) { RaiseLog($"导出文本失败(第 {pageNum} 页): {ex.Message}"); }
                         }
@@ -1437,7 +1437,7 @@ namespace MultiFormatConverter.Services
 
         #endregion
 
-        #region IDispose
+        #region IDisposable
 
         public void Dispose()
         {

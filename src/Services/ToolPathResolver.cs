@@ -67,17 +67,17 @@ namespace MultiFormatConverter.Services
             }
 
             // 2. 检查应用程序目录下的tools子目录
-            string toolsDir = Path.Combine(Application.StartupPath, "tools", exeName);
-            if (File.Exists(toolsDir))
+            string toolsExe = Path.Combine(Application.StartupPath, "tools", exeName);
+            if (File.Exists(toolsExe))
             {
-                return toolsDir;
+                return toolsExe;
             }
 
             // 3. 检查应用程序同级目录
-            string appDir = Path.Combine(Application.StartupPath, exeName);
-            if (File.Exists(appDir))
+            string appExe = Path.Combine(Application.StartupPath, exeName);
+            if (File.Exists(appExe))
             {
-                return appDir;
+                return appExe;
             }
 
             // 4. 检查环境变量PATH
