@@ -371,7 +371,7 @@ namespace MultiFormatConverter
 
                     // inputs already ends in a space. Template arguments sit after -map and before
                     // the output path, so they apply to the output.
-                    string args = $"-y {inputs.ToString()}-filter_complex \"{filter.ToString()}\" -map \"[aout]\" {encArgs} \"{output}\"";
+                    string args = $"-y {inputs}-filter_complex \"{filter}\" -map \"[aout]\" {encArgs} \"{output}\"";
                     await RunFfmpegAsync(ffmpeg, args, totalDuration, _cts.Token);
                 }
 

@@ -8,7 +8,6 @@ using System.Linq;
 using ImageMagick;
 using MultiFormatConverter.Models;
 using MultiFormatConverter.Services;
-using Newtonsoft.Json;
 
 namespace MultiFormatConverter
 {

@@ -777,11 +777,7 @@ namespace MultiFormatConverter
                 // the file's category. It is resolved here only to decide whether track or channel
                 // probing is needed.
                 string ext = file.Extension?.ToLowerInvariant() ?? "";
-                string templateId = null;
-                if (_extensionRules.TryGetValue(ext, out string hoveredTemplateId))
-                {
-                    templateId = hoveredTemplateId;
-                }
+                _extensionRules.TryGetValue(ext, out string templateId);
 
                 ConversionTemplate fileTemplate = null;
                 if (!string.IsNullOrEmpty(templateId))
@@ -1277,14 +1273,7 @@ namespace MultiFormatConverter
             var tpl = GetSelectedTemplate();
             if (tpl != null)
             {
-                if (!string.IsNullOrEmpty(txtParams.Text) && txtParams.Text.Contains("-"))
-                {
-                    txtParams.Text = CommandLineBuilder.BuildPreview(tpl, _settings, true);
-                }
-                else
-                {
-                    txtParams.Text = CommandLineBuilder.BuildPreview(tpl, _settings, true);
-                }
+                txtParams.Text = CommandLineBuilder.BuildPreview(tpl, _settings, true);
             }
         }
 

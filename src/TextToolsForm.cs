@@ -539,7 +539,7 @@ namespace MultiFormatConverter
                             string chunkPath = Path.Combine(outputDir, $"{baseName}_{i + 1:D3}_{safeTitle}{ext}");
                             File.WriteAllText(chunkPath, chunk, Encoding.UTF8);
 
-                            int pct = (int)(((i + 1) * 100) / matches.Count);
+                            int pct = ((i + 1) * 100) / matches.Count;
                             this.Invoke((Action)(() => progressBar.Value = Math.Min(pct, 100)));
                         }
                     }

@@ -76,7 +76,6 @@ namespace MultiFormatConverter.Services
                 argsBuilder.AppendFormat("-i \"{0}\" ", file.SourcePath);
 
                 // 3. 解析模板参数
-                templateArgs = "";
                 // A raw command without placeholders is used as the options between the fixed
                 // input and the output.
                 if (!string.IsNullOrEmpty(template.RawCommandLine))

@@ -636,7 +636,7 @@ namespace MultiFormatConverter.Services
             catch { }
 
             var baseName = Path.GetFileNameWithoutExtension(file.FileName);
-            var argsBuilder = new System.Text.StringBuilder();
+            var argsBuilder = new StringBuilder();
 
             // 视频或音频源
             argsBuilder.Append($"-i \"{file.SourcePath}\" -vn ");
@@ -715,12 +715,12 @@ namespace MultiFormatConverter.Services
             catch { }
 
             var baseName = Path.GetFileNameWithoutExtension(file.FileName);
-            var argsBuilder = new System.Text.StringBuilder();
+            var argsBuilder = new StringBuilder();
 
             argsBuilder.Append($"-i \"{file.SourcePath}\" ");
 
-            var filterComplex = new System.Text.StringBuilder();
-            var mapArgs = new System.Text.StringBuilder();
+            var filterComplex = new StringBuilder();
+            var mapArgs = new StringBuilder();
 
             for (int i = 0; i < config.SelectedTrackIndices.Count; i++)
             {
@@ -817,7 +817,7 @@ namespace MultiFormatConverter.Services
                         {
                             // Encoding.Default on .NET Framework is the system ANSI code page, so
                             // GBK text is read correctly on a Chinese-locale system.
-                            text = System.Text.Encoding.Default.GetString(data);
+                            text = Encoding.Default.GetString(data);
                         }
 
                         // The UTF-8 copy goes under a random name in the temp folder and is
@@ -1140,7 +1140,7 @@ namespace MultiFormatConverter.Services
                         return false;
                     }
 
-                    var mergedTextBuilder = new System.Text.StringBuilder();
+                    var mergedTextBuilder = new StringBuilder();
                     int pageNum = 1;
 
                     RaiseLog($"[{DateTime.Now:HH:mm:ss}] 启动页面流水线提取...");
@@ -1324,7 +1324,7 @@ namespace MultiFormatConverter.Services
                         return false;
                     }
 
-                    File.WriteAllText(txtFile, mergedTextBuilder.ToString(), System.Text.Encoding.UTF8);
+                    File.WriteAllText(txtFile, mergedTextBuilder.ToString(), Encoding.UTF8);
                     RaiseLog($"[{DateTime.Now:HH:mm:ss}] 全文识别完毕，总共处理了 {pageNum - 1} 页。");
                 }
                 else

@@ -235,7 +235,7 @@ namespace MultiFormatConverter.Services
                     TemplateName = "默认 " + targetFormat.ToUpperInvariant(),
                     TargetFormat = targetFormat,
                     SourceCategory = FormatDefinitions.GetCategory(targetFormat) == FileCategory.Unknown ? FileCategory.Text : FormatDefinitions.GetCategory(targetFormat),
-                    Parameters = new System.Collections.Generic.Dictionary<string, string>(),
+                    Parameters = new Dictionary<string, string>(),
                     RawCommandLine = string.Empty,
                     IsBuiltIn = true
                 };
