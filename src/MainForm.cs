@@ -1207,7 +1207,7 @@ namespace MultiFormatConverter
                 bool isMatch = false;
                 // A plain format is matched by exact, case-sensitive string equality. The two tags
                 // are matched by their label prefix.
-                if (itemStr == tpl.TargetFormat || (FormatDefinitions.IsExtractAudioTag(tpl.TargetFormat) && itemStr.StartsWith("_extract", StringComparison.OrdinalIgnoreCase)) || (FormatDefinitions.IsSplitChannelsTag(tpl.TargetFormat) && itemStr.StartsWith("_split_channels", StringComparison.OrdinalIgnoreCase))) isMatch = true;
+                if (itemStr == tpl.TargetFormat || (FormatDefinitions.IsExtractAudioTag(tpl.TargetFormat) && itemStr.StartsWith(FormatDefinitions.ExtractAudioTag, StringComparison.OrdinalIgnoreCase)) || (FormatDefinitions.IsSplitChannelsTag(tpl.TargetFormat) && itemStr.StartsWith(FormatDefinitions.SplitChannelsTag, StringComparison.OrdinalIgnoreCase))) isMatch = true;
 
                 if (isMatch)
                 {
@@ -1238,8 +1238,8 @@ namespace MultiFormatConverter
             if (string.IsNullOrEmpty(fmt)) return;
 
             // Maps the display label back to the bare tag that templates store as TargetFormat.
-            if (fmt.StartsWith("_extract", StringComparison.OrdinalIgnoreCase)) fmt = "_extract";
-            else if (fmt.StartsWith("_split_channels", StringComparison.OrdinalIgnoreCase)) fmt = "_split_channels";
+            if (fmt.StartsWith(FormatDefinitions.ExtractAudioTag, StringComparison.OrdinalIgnoreCase)) fmt = FormatDefinitions.ExtractAudioTag;
+            else if (fmt.StartsWith(FormatDefinitions.SplitChannelsTag, StringComparison.OrdinalIgnoreCase)) fmt = FormatDefinitions.SplitChannelsTag;
 
             ConversionTemplate matchedTpl = null;
 

@@ -353,14 +353,14 @@ namespace MultiFormatConverter
                 // format is chosen per file during conversion.
                 if (FormatDefinitions.IsExtractAudioTag(templateName.TrimStart('.').ToLowerInvariant()))
                 {
-                    template = templateManager.GetDefaultTemplateForFormat("_extract", null);
+                    template = templateManager.GetDefaultTemplateForFormat(FormatDefinitions.ExtractAudioTag, null);
                     if (template == null)
                     {
                         template = new ConversionTemplate
                         {
                             Id = Guid.NewGuid().ToString(),
                             TemplateName = "提取原始音频 (无损)",
-                            TargetFormat = "_extract",
+                            TargetFormat = FormatDefinitions.ExtractAudioTag,
                             SourceCategory = FileCategory.Video
                         };
                     }

@@ -415,10 +415,10 @@ namespace MultiFormatConverter.Services
                 "-t markdown");
 
             // 功能性场景模板
-            AddBuiltInTemplate("提取原始音频 (无损)", "_extract", FileCategory.Video, new Dictionary<string, string>(),
+            AddBuiltInTemplate("提取原始音频 (无损)", FormatDefinitions.ExtractAudioTag, FileCategory.Video, new Dictionary<string, string>(),
                 "");
 
-            AddBuiltInTemplate("分离多声道 (单声道 WAV)", "_split_channels", FileCategory.Audio, new Dictionary<string, string>(),
+            AddBuiltInTemplate("分离多声道 (单声道 WAV)", FormatDefinitions.SplitChannelsTag, FileCategory.Audio, new Dictionary<string, string>(),
                 "");
         }
 
