@@ -351,7 +351,7 @@ namespace MultiFormatConverter.Services
             {
                 bool success;
 
-                // 若评判管线命令从 pandoc 开头，则强制全部归属文字管线
+                // 若模板命令以 pandoc 开头，则一律走文本管线；以 ffmpeg 开头则走音视频管线
                 bool isTextCmd = file.Category == FileCategory.Text;
                 bool isImageCmdOverride = false;
                 if (currentTemplate != null && !string.IsNullOrWhiteSpace(currentTemplate.RawCommandLine))
@@ -470,7 +470,7 @@ namespace MultiFormatConverter.Services
                 {
                     ParseFfmpegProgress(file, line);
 
-                    // 始终将底层错误报色或终备信息推送给 UI 刷新界面波动
+                    // 每行输出都推送到界面日志
                     RaiseLog(line);
                 };
 
@@ -478,7 +478,7 @@ namespace MultiFormatConverter.Services
                 {
                     int exitCode = await wrapper.StartAsync(_settings.FfmpegPath, args, ct, workingDir);
 
-                    // 核心降级逻辑：如果硬件加速导致严重烂片或驱动解码崩溃失败，则捕获异常后重新以纯CPU模式挽救
+                    // 降级逻辑：硬件加速转换失败（退出码非 0）时，以纯 CPU 模式重试一次
                     if (exitCode != 0 && !ct.IsCancellationRequested && _settings.HardwareAcceleration != HardwareAccelType.None)
                     {
                         RaiseLog($"[{DateTime.Now:HH:mm:ss}] 警告: 硬件加速转换失败。正在尝试纯 CPU 模式...");
@@ -598,10 +598,10 @@ namespace MultiFormatConverter.Services
                         // Parsed progress is capped at 99 so that 100 is only ever reported on
                         // confirmed success further up. A time past the probed duration, for
                         // example time=00:01:30 against 60 s, would give 150 and is cut to 99.
-                        percent = Math.Max(0, Math.Min(99, percent)); // 限制在99以示物理结束
+                        percent = Math.Max(0, Math.Min(99, percent));
 
                         file.Progress = percent;
-                        RaiseFileProgress(file, percent); // 向上级视图发聩视觉信号
+                        RaiseFileProgress(file, percent);
                     }
                 }
             }
@@ -810,7 +810,7 @@ namespace MultiFormatConverter.Services
                         string text;
                         try
                         {
-                            // UTF8-1: 第二参数为 true 表示严格模式(strict)。遇到 GBK 等非 UTF-8 字节序列会抛出异常。
+                            // 第二参数为 true 表示严格模式(strict)。遇到 GBK 等非 UTF-8 字节序列会抛出异常。
                             text = new UTF8Encoding(false, true).GetString(data);
                         }
                         catch
